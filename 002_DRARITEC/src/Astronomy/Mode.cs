@@ -1,0 +1,10 @@
+namespace DRARITEC.Astronomy
+{
+    public enum Mode
+    {
+        /// <summary>
+        /// Sunrise is 0, the default value of an unset Mode.
+        /// </summary>
+        Sunrise, Sunset
+    }
+}

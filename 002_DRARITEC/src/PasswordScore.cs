@@ -1,0 +1,15 @@
+namespace DRARITEC
+{
+	/// <summary>
+	/// Ordered scores; a higher value means a stronger password.
+	/// </summary>
+	public enum PasswordScore
+	{
+		Blank = 0,
+		VeryWeak = 1,
+		Weak = 2,
+		Medium = 3,
+		Strong = 4,
+		VeryStrong = 5
+	}
+}
