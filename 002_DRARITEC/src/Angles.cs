@@ -1,6 +1,6 @@
 using System;
 
-namespace DRARITEC
+namespace DRARITEC.Astronomy
 {
     /// <summary>
     /// Example: FromDMS(10, 30, 36) gives 10.51 degrees. Minutes and seconds are added as given, so

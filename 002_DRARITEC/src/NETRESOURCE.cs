@@ -1,10 +1,12 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace DRARITEC
 {
 	/// <summary>
 	/// Mirrors the Win32 NETRESOURCE layout; field order must match the native structure.
 	/// </summary>
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
 	struct NETRESOURCE 
 	{ 
 		public NETRESOURCE.Scope dwScope;

@@ -59,26 +59,6 @@ namespace DRARITEC
     #endregion //DLL imports
     #region DLL structures
 
-    /// <summary>
-    /// Field order and the Auto character set must match the native NETRESOURCE layout; reordering
-    /// or retyping a field breaks marshalling.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-    struct NETRESOURCE
-    {
-        public enum Type
-        {
-            RESOURCETYPE_DISK = 0x00000001,
-        }
-        public Type dwType;
-        public int dwScope;
-        public int dwDisplayType;
-        public int dwUsage;
-        public string lpLocalName;
-        public string lpRemoteName;
-        public string lpComment;
-        public string lpProvider;
-    }
     #endregion //DLL structures
 
     public class NetworkShare

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using DRARITEC;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DRARITEC.Utils.Tests
+{
+	public class LogTests
+	{
+		[Fact]
+		public void WritesEnabledLevelsToItsFileAndRolls()
+		{
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+			lts saved = Log.LogType;
+			try
+			{
+				Log.InitializeLogFile(file);
+				Log.LogType = lts.Warning;
+				Log.Warning("shown {0}", 1);
+				Log.Debug("hidden {0}", 2);
+				Log.LogFile = null;
+				string text = File.ReadAllText(file);
+				Assert.Contains("shown 1", text);
+				Assert.DoesNotContain("hidden 2", text);
+
+				LogFile log_file = new LogFile(file) { LogRollSize = 100 };
+				for (int i = 0; i <= 201; i++)
+					log_file.Write("line " + i);
+				((IDisposable)log_file).Dispose();
+				Assert.True(File.Exists(file + ".1"));
+				Assert.True(new FileInfo(file).Length < new FileInfo(file + ".1").Length);
+			}
+			finally
+			{
+				Log.LogFile = null;
+				Log.LogType = saved;
+				File.Delete(file);
+				File.Delete(file + ".1");
+			}
+		}
+	}
+}

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using DRARITEC;
+using Xunit;
+
+namespace DRARITEC.Utils.Tests
+{
+	public static class SampleConfig
+	{
+		[NiniField] public static string Name = "default";
+		[NiniField(Key = "Port")] public static int PortNumber = 10;
+		[NiniField] public static bool Enabled = true;
+		[NiniField] public static lt Level = lt.Warning;
+	}
+
+	public class NiniMapTests
+	{
+		[Fact]
+		public void WritesMissingKeysThenReadsChangedValues()
+		{
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+			string previous = NiniMap.ConfigFile;
+			try
+			{
+				NiniMap.ConfigFile = file;
+				NiniMap.Load(typeof(SampleConfig));
+				string text = File.ReadAllText(file);
+				Assert.Contains("[Sample]", text);
+				Assert.Contains("Port = 10", text);
+
+				NiniMap.ConfigureParameter(file, "Sample", "Port", "42");
+				NiniMap.ConfigureParameter(file, "Sample", "Name", "changed");
+				NiniMap.ConfigureParameter(file, "Sample", "Level", "Error");
+				NiniMap.Load(typeof(SampleConfig));
+				Assert.Equal(42, SampleConfig.PortNumber);
+				Assert.Equal("changed", SampleConfig.Name);
+				Assert.Equal(lt.Error, SampleConfig.Level);
+			}
+			finally
+			{
+				NiniMap.ConfigFile = previous;
+				File.Delete(file);
+			}
+		}
+	}
+}
