@@ -27,6 +27,8 @@ namespace DRARITEC
 		User15 = 0x80000,
 		User16 = 0x100000,
 		LonStack = 0x200000,
+		WebServer = 0x400000,
+		WebServerDebug = 0x800000,
 	}
 
 	[Serializable]
@@ -41,6 +43,8 @@ namespace DRARITEC
 		Warning = 0x7,
 		Information = 0xF,
 		Debug = 0x1F,
+		FileLogging = 0x40000000,
+		EventLogging = 0x80000000,
 		All = 0xFFFFFFFF,
 	}
 }

@@ -332,7 +332,7 @@ namespace SyreRia.Common
 		/// </summary>
 		public static bool IsUserElevated()
 		{
-			if (((int)DRARITEC.OperatingSystem.GetVersion() > (int)OperatingSystemVersion.WindowsVista) && (InstallUtils.IsUserAdministrator()))
+			if (((int)DRARITEC.OperatingSystem.GetVersion() > (int)DRARITEC.OperatingSystem.Version.WindowsVista) && (InstallUtils.IsUserAdministrator()))
 			{
 				bool is_elevated;
 				// Just in case OS has changed in near future, check if UAC is enabled
