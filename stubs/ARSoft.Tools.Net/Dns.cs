@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 
 namespace ARSoft.Tools.Net.Dns
 {
@@ -40,11 +41,11 @@ namespace ARSoft.Tools.Net.Dns
 		}
 
 		/// <summary>
-		/// The name servers of this machine (never a public fallback)
+		/// The name servers of this machine's network interfaces, loopback included
 		/// </summary>
 		public static List<IPAddress> GetDnsServers()
 		{
-			return global::DnsClient.NameServer.ResolveNameServers(true, false).Select(server => IPAddress.Parse(server.Address)).ToList();
+			return NetworkInterface.GetAllNetworkInterfaces().SelectMany(ni => ni.GetIPProperties().DnsAddresses).Distinct().ToList();
 		}
 
 		/// <summary>
