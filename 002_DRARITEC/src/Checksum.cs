@@ -20,7 +20,7 @@ namespace DRARITEC
 
             /* Main loop. Run upon the input, until all bits have
             * been exhausted */
-            for (i = start_index; i < length; i++)
+            for (i = start_index; i < start_index + length; i++)
             {
                 /* Get the next byte to inject */
                 byte current_byte = data[i];

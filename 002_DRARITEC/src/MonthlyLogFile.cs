@@ -16,7 +16,7 @@ namespace DRARITEC
     {
       FileInfo info, first_info = null;
       int index;
-      for (index = cur_max_logindex; index >= 0 && first_info == null; index--)
+      for (index = cur_max_logindex; index > 0 && first_info == null; index--)
       {
         info = new FileInfo(GetLogName(index));
         if (info.Exists)
@@ -29,7 +29,7 @@ namespace DRARITEC
         }
         first_info = info;
       }
-      cur_max_logindex = index;
+      cur_max_logindex = first_info == null ? index : index + 1;
       NextDeleteCheck = first_info == null ? DateTime.Now.AddDays(DayLimit) : first_info.LastWriteTime.AddDays(DayLimit);
     }
 
@@ -37,7 +37,7 @@ namespace DRARITEC
     {
       while (File.Exists(GetLogName(cur_max_logindex++)))
         ;
-      cur_max_logindex--;
+      cur_max_logindex -= 2;
       DeleteOldFiles();
     }
 

@@ -21,7 +21,7 @@ namespace DRARITEC
 
         public string Name = string.Empty;
 
-        private ManualResetEvent time_out = new ManualResetEvent(false);
+        internal ManualResetEvent time_out = new ManualResetEvent(false);
 
         public StepSleep(int interval_ms)
         {

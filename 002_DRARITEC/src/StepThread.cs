@@ -86,9 +86,11 @@ namespace DRARITEC
 
         protected override bool ThreadIteration()
         {
-            // Waits until the next tick or Terminate; a set Terminate returns false and ends the
+            // Waits until the next tick, a TriggerImmediate or Terminate; a set Terminate returns false and ends the
             // loop. An Interval of 0 or less gives a zero wait, so passes run back to back.
-            return !terminate.WaitOne(step_sleep.NextTimeOut());
+            int signaled = WaitHandle.WaitAny(new WaitHandle[] { terminate, step_sleep.time_out }, step_sleep.NextTimeOut());
+            if (signaled == 1) step_sleep.time_out.Reset();
+            return signaled != 0;
         }
     }
 }

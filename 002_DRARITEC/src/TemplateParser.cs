@@ -84,7 +84,7 @@ namespace DRARITEC
 
         public void FindTagsInTemplate() {
             foreach(Match m in Regex.Matches(template, pattern)) {
-                AddTag(m.ToString(), null);
+                template_tags[m.Value.Substring(tagprefix.Length, m.Value.Length - tagprefix.Length - tagsuffix.Length)] = null;
             }
         }
 

@@ -23,7 +23,7 @@ namespace DRARITEC
             // Loop all processes with the same name than us, and a different process ID, to find something
             // already running
             foreach (Process p in Process.GetProcesses())
-                if (p.Id != currentProcess.Id && p.ProcessName.Equals(currentProcess.ProcessName))
+                if (p.Id != currentProcess.Id && currentProcess.ProcessName.Equals(NameOf(p)))
                 {
                     // Found it
                     return true;
@@ -31,6 +31,13 @@ namespace DRARITEC
 
             // If we reach there, our process is the only instance
             return false;
+        }
+
+        // A process that ends during the scan has no name left to read (Mono then throws): it is not another copy.
+        static string NameOf(Process p)
+        {
+            try { return p.ProcessName; }
+            catch (InvalidOperationException) { return null; }
         }
 	}
 }

@@ -214,12 +214,12 @@ namespace DRARITEC
 
         public static byte[] XmlObjectToBytes(object objectInstance)
         {
-            return (byte[])(typeof(Utils).GetMethod("GenericObjectToXmlByteArray").MakeGenericMethod(new Type[] { objectInstance.GetType() })).Invoke(null, new object[] { objectInstance });
+            return (byte[])(typeof(Utils).GetMethod("XmlObjectToBytesGeneric").MakeGenericMethod(new Type[] { objectInstance.GetType() })).Invoke(null, new object[] { objectInstance, Type.EmptyTypes });
         }
 
         public static object XmlBytesToObject(byte[] objectData, Type objectType)
         {
-            return (typeof(Utils).GetMethod("GenericByteArrayXmlToObject").MakeGenericMethod(new Type[] { objectType })).Invoke(null, new object[] { objectData });
+            return (typeof(Utils).GetMethod("XmlBytesToObjectGeneric").MakeGenericMethod(new Type[] { objectType })).Invoke(null, new object[] { objectData, Type.EmptyTypes });
         }
 
         public static byte[] XmlObjectToBytesGeneric<T>(T objectInstance, Type[] otherType)

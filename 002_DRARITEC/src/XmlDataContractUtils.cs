@@ -73,10 +73,10 @@ namespace DRARITEC
 
         public override Type ResolveName(string typeName, string typeNamespace, Type declaredType, DataContractResolver knownTypeResolver)
         {
-            // With the empty namespace written above this builds "." plus the name, so lookup
-            // depends on how GetType treats that string; a null result means the type is not
-            // resolved.
-            return this.assembly.GetType(typeNamespace + "." + typeName);
+            // A written type name carries its CLR namespace under the default contract namespace
+            // prefix, which is taken off to build the full name; a null result means the type is
+            // not resolved.
+            return this.assembly.GetType(typeNamespace.Replace("http://schemas.datacontract.org/2004/07/", "") + "." + typeName);
         }
     }    
 }

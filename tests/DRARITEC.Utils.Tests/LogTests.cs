@@ -5,7 +5,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace DRARITEC.Utils.Tests
+namespace DRARITEC.Tests
 {
 	public class LogTests
 	{

@@ -3,7 +3,7 @@ using System.IO;
 using DRARITEC;
 using Xunit;
 
-namespace DRARITEC.Utils.Tests
+namespace DRARITEC.Tests
 {
 	public static class SampleConfig
 	{
