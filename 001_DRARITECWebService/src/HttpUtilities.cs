@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using DRARITEC.Utils;
 using System.Text;
 
 namespace DRARITEC.WebService

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Security;
 using System.Security.Authentication;
-using DRARITEC.Utils;
 
 namespace DRARITEC.WebService
 {

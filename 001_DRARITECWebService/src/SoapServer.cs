@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.ComponentModel;
-using DRARITEC.Utils;
 using System.Web.Services.Description;
 namespace DRARITEC.WebService {
     /// <summary>
@@ -219,7 +218,7 @@ namespace DRARITEC.WebService {
 		
 		                    try
 		                    {
-		                        method_arguments[i] = DRARITEC.Utils.Utils.ChangeType( parameter_val, arguments[i].ParameterType );
+		                        method_arguments[i] = DRARITEC.Utils.ChangeType( parameter_val, arguments[i].ParameterType );
 		                    }
 		                    catch
 		                    {

@@ -1,4 +1,3 @@
-using DRARITEC.Utils;
 using System;
 using System.Xml.Schema;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
-using DRARITEC.Utils;
 
 namespace DRARITEC.WebService
 {

@@ -511,7 +511,8 @@ namespace DRARITEC.OpenVPN {
 		public static void KillRemainingInstances(string process_name) {
 			// Prefix match on the process name, so callers pass the name without its extension.
 			var processes = Process.GetProcesses()
-				.Where(p => p.ProcessName.StartsWith(process_name));
+				// A process that ends during the scan has no name any more: it is no leftover.
+				.Where(p => { try { return p.ProcessName.StartsWith(process_name); } catch (InvalidOperationException) { return false; } });
 			
 			foreach (var p in processes) {
 				try {
@@ -619,9 +620,10 @@ namespace DRARITEC.OpenVPN {
 
 		void Restart() {
 			// Just restart the process
+			var executable = this.process != null ? this.process.StartInfo.FileName : null;
 			this.Stop();
-			if (this.process != null)
-				this.Start(this.process.StartInfo.FileName);
+			if (executable != null)
+				this.Start(executable);
 		}
 
 		/// <summary>
