@@ -19,7 +19,7 @@ using System.Web;
 
 namespace SyreRia.Service.Common
 {
-    public abstract class Service : Server, IWebHttpGet
+    public abstract class Service : DRARITEC.Server, IWebHttpGet
     {
         private const double UsersInactivityCheckInterval = 1; // in minutes
         private const double UserInactivityTimeout = 5; // in minutes
@@ -283,7 +283,7 @@ namespace SyreRia.Service.Common
 
                 while (true)
                 {
-                    using (NamedPipeServerStream pipe = new NamedPipeServerStream("SyreRia.Service.DispatchWebservicePort", PipeDirection.Out, 4, PipeTransmissionMode.Message, PipeOptions.None))
+                    using (NamedPipeServerStream pipe = new NamedPipeServerStream("SyreRia.Service.DispatchWebservicePort", PipeDirection.Out, 4, PipeTransmissionMode.Byte, PipeOptions.None))
                     {
                         using (StreamWriter writer = new StreamWriter(pipe))
                         {
@@ -347,6 +347,8 @@ namespace SyreRia.Service.Common
         protected override void Execute()
         {
             DispatchWebservicePortThread = new Thread(new ThreadStart(DispatchWebservicePort));
+            // Its abort may not reach a thread waiting for a pipe client: it must not keep the process alive on stop
+            DispatchWebservicePortThread.IsBackground = true;
             DispatchWebservicePortThread.Start();
 
             try

@@ -12,7 +12,7 @@ namespace SyreRia.Service.Common
     {
         public static string RebootRequiredFilePath()
         {
-            return Path.Combine(InstallUtils.GetInstallationPath(dev_mode: true), "..", ".reboot_required");
+            return Path.Combine(InstallUtils.GetInstallationPath(true), "..", ".reboot_required");
         }
 
         public static void CleanPreviousVersions()
@@ -21,7 +21,7 @@ namespace SyreRia.Service.Common
 
             try
             {
-                foreach (var dir in Directory.GetDirectories(Path.GetDirectoryName(InstallUtils.GetInstallationPath(dev_mode: false))))
+                foreach (var dir in Directory.GetDirectories(Path.GetDirectoryName(InstallUtils.GetInstallationPath(false))))
                 {
                     var parts = Path.GetFileName(dir).Split('.');
                     if (parts.Length == 4)
@@ -52,9 +52,9 @@ namespace SyreRia.Service.Common
 
             try
             {
-                foreach (var log in Directory.GetFiles(Path.GetDirectoryName(InstallUtils.GetInstallationPath(dev_mode: false)), "SyreRia.Setup-*.log"))
+                foreach (var log in Directory.GetFiles(Path.GetDirectoryName(InstallUtils.GetInstallationPath(false)), "SyreRia.Setup-*.log"))
                 {
-                    var parts = Path.GetFileName(log).Substring(15).Split('.');
+                    var parts = Path.GetFileName(log).Substring(14).Split('.');
                     if (parts.Length == 5)
                     {
                         if (int.TryParse(parts[0], out int major) && (int.TryParse(parts[1], out int minor)) && (int.TryParse(parts[2], out int build)) && (int.TryParse(parts[3], out int revision)))

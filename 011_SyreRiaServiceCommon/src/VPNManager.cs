@@ -225,7 +225,7 @@ namespace SyreRia.Service.Common
                 try
                 {
                     // Check version and update TAP driver if needed
-                    if (!Utils.CheckOpenVPNDriversVersion(VPNDriversVersions))
+                    if (!SyreRia.Common.Utils.CheckOpenVPNDriversVersion(VPNDriversVersions))
                     {
                         DRARITEC.Log.Warning("OpenVPN TAP driver is outdated, trying to update it");
 
@@ -373,10 +373,6 @@ namespace SyreRia.Service.Common
                 DRARITEC.Log.Error("Received invalid request to start VPN");
                 return;
             }
-
-            // Parameters should be URL-encoded
-            for (int i = 0; i < 3; i++) 
-                post_parameters[i] = HttpUtility.UrlDecode(post_parameters[i]);
 
             DRARITEC.Log.Info("Received request to start VPN for user '{0}', login '{1}'", post_parameters[1], post_parameters[0]);
             PrepareVPN(post_parameters[0],          // DNS
@@ -559,22 +555,22 @@ namespace SyreRia.Service.Common
             // Update application if VPN is connected/disconnected (except when there's another error)
             switch (e.NewState)
             {
-                case State.RESOLVE:
+                case State.Resolving:
                     UpdateState(VPNStatus.Connecting, Error);
                     DRARITEC.Log.Info("VPN process: resolution in progress...");
                     break;
 
-                case State.RECONNECTING:
+                case State.Reconnecting:
                     UpdateState(VPNStatus.Connecting, Error);
                     DRARITEC.Log.Warning("VPN process: trying to reconnect...");
                     break;
 
-                case State.CONNECTED:
+                case State.Connected:
                     UpdateState(VPNStatus.Connected, VPNError.None);
                     DRARITEC.Log.Info("Connected to Talsavik network through VPN");
                     break;
 
-                case State.EXITING:
+                case State.Exiting:
                     UpdateState(VPNStatus.Disconnecting, Error);
                     DRARITEC.Log.Info("Disconnected from Talsavik network through VPN");
                     break;

@@ -5,6 +5,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Utils = SyreRia.Common.Utils;
 
 
 namespace SyreRia.Service
@@ -27,8 +28,8 @@ namespace SyreRia.Service
                 Server.InitConsole();
                 // Blocks until the module's Run returns; the console is stopped only on that
                 // normal return.
-                InstallUtils.ExecuteAssemblyMethod(Path.Combine(InstallUtils.GetInstallationPath(false), @"Service\SyreRia.Service.Windows.dll"), 
-                                                                                             @"SyreRia.Service.Windows.Service", @"Run");                               
+                InstallUtils.ExecuteAssemblyMethod(Path.Combine(InstallUtils.GetInstallationPath(false), "Service", "SyreRia.Service.Windows.dll"), 
+                                                                                             @"SyreRia.Service.Windows.Service", @"Run", null);                               
                 Server.StopConsole();
             }
             catch (ThreadAbortException)

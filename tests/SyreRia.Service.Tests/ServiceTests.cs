@@ -1,0 +1,81 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace SyreRia.Service.Tests
+{
+	public class ServiceTests
+	{
+		private static string ReadPortFromPipe()
+		{
+			using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "SyreRia.Service.DispatchWebservicePort", PipeDirection.In, PipeOptions.None))
+			{
+				pipe.Connect(5000);
+				return new StreamReader(pipe).ReadLine();
+			}
+		}
+
+		[Fact]
+		public void HostLoadsItsModuleAnswersUserStatusAndStopsOnExit()
+		{
+			using (ServiceRun run = new ServiceRun())
+			{
+				Directory.CreateDirectory(Path.Combine(run.Install, "1.0.0.0"));
+				File.WriteAllText(Path.Combine(run.Install, "SyreRia.Setup-1.0.0.0.log"), "old setup log");
+				File.WriteAllText(Path.Combine(run.Install, ".reboot_required"), "");
+				run.Start().WaitFor("Successfully started webservice on port 10020");
+
+				string status = ServiceRun.UserStatus("alice");
+				Assert.Contains("VPNDriversVersions:", status);
+				Assert.Contains("Update: False", status);
+				Assert.Contains("Version: 2.0.0.1", status);
+				Assert.EndsWith("Reboot: True\r\n", status);
+				Assert.Equal("Error: Missing 'server_dns' parameter\r\n", ServiceRun.Post("/UserStatus", "key: k\ncomputer_account: bob\ncomputer_culture: fr-FR\nwebservice_port: 10051\nuser_login: bob\n"));
+				Assert.Equal("Error: Invalid value for 'webservice_port' parameter\r\n", ServiceRun.Post("/UserStatus", "key: k\ncomputer_account: bob\ncomputer_culture: fr-FR\nwebservice_port: x\n"));
+				Assert.Equal("10020", ReadPortFromPipe());
+
+				Assert.False(Directory.Exists(Path.Combine(run.Install, "1.0.0.0")));
+				Assert.False(File.Exists(Path.Combine(run.Install, "SyreRia.Setup-1.0.0.0.log")));
+				Assert.False(File.Exists(Path.Combine(run.Install, ".reboot_required")));
+				Assert.Equal(0, run.Exit());
+				Assert.Contains("Stopping application", run.Output);
+			}
+		}
+
+		[Fact]
+		public void TakesTheNextFreePortAndHandsItOut()
+		{
+			TcpListener taken = new TcpListener(IPAddress.Loopback, 10020);
+			taken.Start();
+			try
+			{
+				using (ServiceRun run = new ServiceRun())
+				{
+					run.Start().WaitFor("Successfully started webservice on port 10021");
+					Assert.Equal("10021", ReadPortFromPipe());
+					Assert.EndsWith("Reboot: False\r\n", ServiceRun.UserStatus("alice", port: 10021));
+					run.Exit();
+				}
+			}
+			finally
+			{
+				taken.Stop();
+			}
+		}
+
+		[Fact]
+		public void RunsAndStopsUnderMonoService()
+		{
+			using (ServiceRun run = new ServiceRun())
+			{
+				run.Start(service_mode: true).WaitFor("Successfully started webservice on port 10020");
+				Assert.Contains("Reboot: False", ServiceRun.UserStatus("alice"));
+				ServiceRun.Run("/bin/kill", File.ReadAllText(Path.Combine(run.Folder, "lock")).Trim());
+				Assert.True(run.Process.WaitForExit(30000), run.Output);
+				run.WaitFor("[SyreRia.Service] Stopping application...");
+			}
+		}
+	}
+}
