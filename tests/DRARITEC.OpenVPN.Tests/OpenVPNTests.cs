@@ -152,10 +152,15 @@ namespace DRARITEC.OpenVPN.Tests
 				client.Error += (s, e) => { lock (errors) errors.Add(e.Exception.Message); };
 				client.Start();
 				// openvpn exits on the auth failure; the class starts it again and it asks for hold release anew
-				Assert.True(client.WaitFor(s => s.IndexOf(State.Disconnected) >= 0 && s.LastIndexOf(State.Connecting) > s.IndexOf(State.Disconnected), 40),
-					string.Join(",", client.States));
-				Assert.Contains(errors, m => m.StartsWith("Authentication failed: ") && m.Contains("Bad user or password"));
-				Assert.DoesNotContain(State.Connected, client.States);
+				bool restarted = client.WaitFor(s => s.IndexOf(State.Disconnected) >= 0 && s.LastIndexOf(State.Connecting) > s.IndexOf(State.Disconnected), 40);
+				// openvpn keeps being restarted: the lists are read under their locks
+				lock (client.States)
+				{
+					Assert.True(restarted, string.Join(",", client.States));
+					Assert.DoesNotContain(State.Connected, client.States);
+				}
+				lock (errors)
+					Assert.Contains(errors, m => m.StartsWith("Authentication failed: ") && m.Contains("Bad user or password"));
 			});
 		}
 
