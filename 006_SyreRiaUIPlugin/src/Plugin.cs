@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SyreRia.Common;
 
 namespace SyreRia.UI.Plugin
@@ -31,7 +32,7 @@ namespace SyreRia.UI.Plugin
         {
             // Empty parts are removed, so an empty name or item list throws off the pairing and
             // trips the odd-count check below.
-            string[] data_elements = data.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] data_elements = Serializers.Split(data, ";", '\\').Where(p => p.Length > 0).ToArray();
             if (data_elements.Length % 2 != 0)
             {
                 throw new System.Exception("Cannot deserialize Plugin data: invalid syntax");

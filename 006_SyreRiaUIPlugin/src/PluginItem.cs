@@ -61,14 +61,13 @@ namespace SyreRia.UI.Plugin
             data = data.Substring(idx + 1);
             for (int i = 0; i < count; ++i)
             {
-                // The five commas that end name, label, link, width and height are located
-                // directly, so those fields are found by raw commas rather than by the
-                // escape-aware splitter.
+                // The five commas that end name, label, link, width and height are the next ones
+                // that Serializers.Escape did not escape.
                 int[] indexes = new int[5];
-                indexes[0] = data.IndexOf(',');
+                indexes[0] = IndexOfSeparator(data, 0);
                 for (int j = 1; j < 5; ++j)
                 {
-                    indexes[j] = data.IndexOf(',', indexes[j - 1] + 1);
+                    indexes[j] = IndexOfSeparator(data, indexes[j - 1] + 1);
                 }
                 if (indexes[0] == -1 || 
                     indexes[1] == -1 ||
@@ -104,6 +103,21 @@ namespace SyreRia.UI.Plugin
             // Drops the ',' that ends the last item of the enclosing list before handing the rest
             // back.
             return data.Substring(1);
+        }
+
+        private static int IndexOfSeparator(string data, int start)
+        {
+            int idx = data.IndexOf(',', start);
+            while (idx > 0)
+            {
+                int escapes = 0;
+                while (idx - escapes > 0 && data[idx - escapes - 1] == '\\')
+                    ++escapes;
+                if (escapes % 2 == 0)
+                    break;
+                idx = data.IndexOf(',', idx + 1);
+            }
+            return idx;
         }
 
         public static PluginItem[] Deserialize(string data)

@@ -14,6 +14,7 @@ namespace SyreRia.UI.Plugin
         ImportantWarning,
         ServiceNotification,
         WindowPopup,
+        Completed,
     }
     
     [Serializable]

@@ -65,6 +65,12 @@ namespace SyreRia.UI.Common
 		{
 			if (client_data.Path == "/SyreRia.UI/NotifyEvent")
 				HttpGetNotifyEventHandler(parameters, response, client_data);
+			else if (client_data.Path == "/SyreRia.UI/ShowPopup" || client_data.Path == "/SyreRia.UI/HidePopup")
+			{
+				// the path names the event; key, data and site are checked as for NotifyEvent
+				parameters.Add("id", ((int)(client_data.Path == "/SyreRia.UI/ShowPopup" ? SyreRia.Common.NotifyEvent.ShowPopup : SyreRia.Common.NotifyEvent.HidePopup)).ToString());
+				HttpGetNotifyEventHandler(parameters, response, client_data);
+			}
 			else
 				throw new ExceptionFmt("Unhandled url '{0}'", client_data.Path);
 		}
@@ -332,7 +338,7 @@ namespace SyreRia.UI.Common
 
 				if(resolution_url.StartsWith("syreria://"))
 				{
-					switch (resolution_url.Substring(11))
+					switch (resolution_url.Substring("syreria://".Length))
 					{
 					case "failed_to_connected_to_network_drive_due_to_credentials_conflict":
 						ShowDialog(ApplicationStrings.MsgErrorConnectingToNetworkDrive, ApplicationStrings.MsgErrorConnectingToNetworkDrivePleaseReboot, "syreria://error");
@@ -685,7 +691,7 @@ namespace SyreRia.UI.Common
 						{
 							//get the server to connect to
 							string url = null;
-							if (NetworkConnection.CurrentLocation != Location.Unkown &&
+							if (NetworkConnection.CurrentLocation != Location.Unknown &&
 								NetworkConnection.CurrentLocation != Location.TalsavikUnknownSite)
 							{
 								var site = Sites.FirstOrDefault(p => p.Dns == Settings.Site.Name);
@@ -775,7 +781,7 @@ namespace SyreRia.UI.Common
 							{
 								PluginName = "AppFeatures",
 								PluginMessageId = "0",
-								Type = MessageType.Info,
+								Type = MessageType.Information,
 								Message = ApplicationStrings.MsgNewVersionAvailable,
 								ResolutionUrl = null,
 								Width = 0,

@@ -187,7 +187,7 @@ namespace SyreRia.UI.Common
 			this.NextNetworkDriveUpdate = System.DateTime.MinValue;
 			while (!this.Terminate.WaitOne(250))
 			{
-				if (System.DateTime.Now > this.NextNetworkDriveUpdate && this.Features.NetworkConnection.CurrentLocation != SyreRia.Common.Location.Unknown)
+				if (System.DateTime.Now > this.NextNetworkDriveUpdate && this.Features.NetworkConnection.CurrentLocation != Location.Unknown)
 				{
                     var featuresSites = this.Features.Sites;
 					if (featuresSites != null)

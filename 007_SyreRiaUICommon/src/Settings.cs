@@ -4,6 +4,8 @@ using System.Linq;
 using System.Xml.Serialization;
 using DRARITEC;
 using SyreRia.Common;
+using CryptoUtils = SyreRia.Common.CryptoUtils;
+using BRAVEVANCommon = SyreRia.Common.BRAVEVANCommon;
 
 namespace SyreRia.UI.Common
 {

@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using DRARITEC;
 using SyreRia.Common;
+using DSAController = SyreRia.Common.DSAController;
 using SyreRia.UI.Common.Resources;
 
 namespace SyreRia.UI.Common

@@ -14,7 +14,7 @@ namespace SyreRia.Common.BRAVEVANCommon
 	public class BRAVEVANCommon : SoapHttpClientProtocol
 	{
 		[SoapDocumentMethod("http://tempuri.org/GetCorporateSites", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-		[return: XmlArray(Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
+		[return: XmlArray]
 		public SiteData[] GetCorporateSites()
 		{
 			object[] results = this.Invoke("GetCorporateSites", new object[0]);
