@@ -103,7 +103,7 @@ namespace SyreRia.UI.Windows
                             StatusItem si = (i < svm.ServiceNotifications.Count) ? svm.ServiceNotifications[i] : null;
                             if (si == null || si.PluginName != pm.PluginName || si.PluginMessageId != pm.PluginMessageId)
                             {
-                                si = new StatusItem { PluginName = pm.PluginName, PluginMessageId = pm.PluginMessageId, Type = MessageType.service };
+                                si = new StatusItem { PluginName = pm.PluginName, PluginMessageId = pm.PluginMessageId, Type = MessageType.ServiceNotification };
                                 svm.ServiceNotifications.Insert(i, si);
                                 open_popup = true;
                             }
@@ -248,7 +248,7 @@ namespace SyreRia.UI.Windows
         {
             // Pool of free drive letters. Letters are assigned lowest first, and the list is
             // re-sorted whenever a letter is returned.
-            List<char> available_drive_letters = DriveUtils.GetAvailableDriveLetters(Settings.User.DriveLetter[0]);
+            List<char> available_drive_letters = DriveUtils.GetAvailableDriveLetters(Settings.User.DriveLetter[0], false);
             DriveDescription[] drives = DriveUtils.GetDrives();
 
             // Prepare network shares providers
@@ -328,7 +328,7 @@ namespace SyreRia.UI.Windows
                                                                network_share.LocalPath,
                                                                Settings.User.Login,
                                                                Settings.User.DecryptedPassword,
-                                                               NetworkShare.PromptMode.NoPrompt);
+                                                               NetworkShare.PromptMode.None);
                 if (network_share.Share == null)
                 {
                     // Only this error code gets a resolution link. Every other failure gets the
@@ -417,7 +417,7 @@ namespace SyreRia.UI.Windows
             }
 
             // popup
-            if (pms.Any(p => (p.Type == MessageType.popup)))
+            if (pms.Any(p => (p.Type == MessageType.Popup)))
             {
                 Log.Info("Received popup notification");
 
@@ -468,13 +468,13 @@ namespace SyreRia.UI.Windows
                     {
                         need_to_update = true;
                         // A new error or warning opens the balloon; other new types do not.
-                        open_popup |= ((pm.Type == MessageType.error || pm.Type == MessageType.warning));
+                        open_popup |= ((pm.Type == MessageType.Error || pm.Type == MessageType.Warning));
                     }
                     else
                     {
                         // An existing item opens the balloon only on turning into an error or
                         // warning from another type. Repeating the same type does not.
-                        open_popup |= ((pm.Type == MessageType.error && si.Type != MessageType.error) || (pm.Type == MessageType.warning && !(si.Type == MessageType.warning)));
+                        open_popup |= ((pm.Type == MessageType.Error && si.Type != MessageType.Error) || (pm.Type == MessageType.Warning && !(si.Type == MessageType.Warning)));
                         si.IconUrl = pm.IconUrl;
                         si.Type = pm.Type;
                         si.Message = pm.Message;
@@ -565,11 +565,11 @@ namespace SyreRia.UI.Windows
                     if (open_popup || force_close)
                         ResetBalloonVisibility(force_close);
 
-                    // Error outranks warning or verbose, which outranks normal. Popup items do not
+                    // Error outranks warning or important warning, which outranks normal. Popup items do not
                     // affect the icon.
-                    if (svm.Items.Any(p => (p.Type == MessageType.error)))
+                    if (svm.Items.Any(p => (p.Type == MessageType.Error)))
                         AppInstance.TaskbarIcon.Icon = ApplicationIcons.talsavik_error;
-                    else if (svm.Items.Any(p => (p.Type == MessageType.warning || p.Type == MessageType.verbose)))
+                    else if (svm.Items.Any(p => (p.Type == MessageType.Warning || p.Type == MessageType.ImportantWarning)))
                         AppInstance.TaskbarIcon.Icon = ApplicationIcons.talsavik_warning;
                     else
                         AppInstance.TaskbarIcon.Icon = ApplicationIcons.talsavik;
@@ -581,10 +581,10 @@ namespace SyreRia.UI.Windows
         {
             base.ShowPopup(pms);
 
-            // popup goes to the balloon, popup_no_bubble goes to standalone windows, and other
+            // Popup goes to the balloon, WindowPopup goes to standalone windows, and other
             // types are ignored here.
-            var pms_balloon = pms.Where(p => p.Type == MessageType.popup).ToArray();
-            var pms_popup = pms.Where(p => p.Type == MessageType.popup_no_bubble).ToArray();
+            var pms_balloon = pms.Where(p => p.Type == MessageType.Popup).ToArray();
+            var pms_popup = pms.Where(p => p.Type == MessageType.WindowPopup).ToArray();
 
             if (pms_balloon.Length > 0)
                 AppInstance.TaskbarIcon.Dispatcher.Invoke(new Action(() =>

@@ -46,7 +46,7 @@ namespace SyreRia.UI.Windows
             {
                 try
                 {
-                    Utils.InitializeLog(InstallUtils.AppDataPath, "SyreRia.UI");
+                    SyreRia.Common.Utils.InitializeLog(InstallUtils.AppDataPath, "SyreRia.UI");
                     initialized_log = true;
                 }
                 catch
@@ -75,9 +75,9 @@ namespace SyreRia.UI.Windows
 
                 DRARITEC.Log.Info("[SyreRia.Windows.UI] Starting application...");
 
-                Utils.CleanPreviousVersion(ApplicationType.OFFLINE_READER_DESKTOP_NEXT);
+                SyreRia.Common.Utils.CleanPreviousVersion(ApplicationType.UI);
 
-                Utils.InitializeHttps();
+                SyreRia.Common.Utils.InitializeHttps();
 
                 // App styles
                 Application.Current.Resources.MergedDictionaries.Add(

@@ -114,7 +114,7 @@ namespace SyreRia.UI.Windows
                     window.DialogResult = true;
                     window.Close();
                     break;
-                case Common.ChangeUserPasswordResult.PasswordNotSimpleEnough:
+                case Common.ChangeUserPasswordResult.ErrorPasswordTooSimple:
                     this.ErrorMessage = Common.Resources.ApplicationStrings.ErrorChangingPasswordPasswordTooSimple;
                     break;
                 // Any other result, including ones added to the enum later, shows the generic

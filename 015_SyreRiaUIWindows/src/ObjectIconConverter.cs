@@ -16,10 +16,10 @@ namespace SyreRia.UI.Windows
     public class ObjectIconConverter : IValueConverter
     {
         /// <summary>
-        /// Names are looked up in the ApplicationIcons resources of the assembly that contains
-        /// Utils.
+        /// Names are looked up in the ApplicationIcons resources of SyreRia.UI.Common, the assembly
+        /// that holds them.
         /// </summary>
-        private static ResourceManager ResourceMgr = new ResourceManager("SyreRia.UI.Common.Resources.ApplicationIcons", typeof(Utils).Assembly);
+        private static ResourceManager ResourceMgr = new ResourceManager("SyreRia.UI.Common.Resources.ApplicationIcons", typeof(Common.Utils).Assembly);
 
         /// <summary>
         /// Convert icon specification to bitmap image.
@@ -72,7 +72,7 @@ namespace SyreRia.UI.Windows
             {
                 if (icon_url.StartsWith("syreria://"))
                 {
-                    return GetBitmapImageFromResource(icon_url.Substring(11));
+                    return GetBitmapImageFromResource(icon_url.Substring(10));
                 }
 
                 // Any other non-empty string must be an absolute URI, or the Uri constructor

@@ -14,6 +14,7 @@ namespace SyreRia.UI.Windows
         public ProgressWindow()
         {
             InitializeComponent();
+            DataContext = ViewModelLocator.ProgressStatic;
         }
 
         protected override void OnClosed(EventArgs e)

@@ -27,6 +27,7 @@ namespace SyreRia.UI.Windows
     public WebWaitWindow()
     {
       InitializeComponent();
+      DataContext = ViewModelLocator.WaitStatic;
 
     }
     #endregion Constructor
@@ -111,7 +112,7 @@ namespace SyreRia.UI.Windows
       if (sender is SyreRiaCefWebBrowser)
       {
 
-        string htmlPage = Utils.GetMessageHtmlPageContent(false, ApplicationStrings.WebLoadingError,
+        string htmlPage = Common.Utils.GetMessageHtmlPageContent(false, ApplicationStrings.WebLoadingError,
                                                           ApplicationStrings.WebLoadingErrorMessage);
         (sender as SyreRiaCefWebBrowser).Browser.GetMainFrame().LoadString(htmlPage, "http://www.portal.example/web-error.html");
       }

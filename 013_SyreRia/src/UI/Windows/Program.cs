@@ -105,6 +105,7 @@ namespace SyreRia.UI.Windows
                     CopyFile(source_directory, target_directory, "SyreRia.UI.Windows.exe");
                     CopyFile(source_directory, target_directory, "SyreRia.UI.Windows.exe.config");
                     CopyFile(source_directory, target_directory, "DRARITEC.Utils.dll");
+                    CopyFile(source_directory, target_directory, "Microsoft.Win32.TaskScheduler.dll");
 
                     CopyFile(source_directory, target_directory, @"fr/SyreRia.UI.Windows.resources.dll");
 
@@ -165,7 +166,7 @@ namespace SyreRia.UI.Windows
             {
                 // GetInstallationPath can return null. Path.Combine then throws, which lands in
                 // the last catch with exit code 3.
-                Common.InstallUtils.ExecuteAssemblyMethod(Path.Combine(Common.InstallUtils.GetInstallationPath(), @"UI\SyreRia.UI.Windows.Bin.dll"), "SyreRia.UI.Windows.AppInstance", "Start", new object[] { e.Args });
+                Common.InstallUtils.ExecuteAssemblyMethod(Path.Combine(Common.InstallUtils.GetInstallationPath(), Path.Combine("UI", "SyreRia.UI.Windows.Bin.dll")), "SyreRia.UI.Windows.AppInstance", "Start", new object[] { e.Args });
             }
             catch (Common.SyreRiaLogInitializationException)
             {
