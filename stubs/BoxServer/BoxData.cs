@@ -32,12 +32,22 @@ namespace BoxServer
 		public bool Vpn;
 	}
 
+	public class UpdateInfo
+	{
+		public string ServiceVersion;
+		public string ReleaseTarget;
+		public string Path;
+		public string Version;
+		public string Setup;
+	}
+
 	public class BoxData
 	{
 		public string BoxSite;
 		public List<SiteInfo> Sites = new List<SiteInfo>();
 		public List<UserInfo> Users = new List<UserInfo>();
 		public List<Plugin> Plugins = new List<Plugin>();
+		public UpdateInfo Update = new UpdateInfo();
 
 		public BoxData(string ini_path)
 		{
@@ -76,6 +86,16 @@ namespace BoxServer
 						Admin = config.GetBoolean("Admin"),
 						Vpn = config.GetBoolean("Vpn"),
 					});
+					break;
+				case "Update":
+					Update = new UpdateInfo
+					{
+						ServiceVersion = config.Get("ServiceVersion"),
+						ReleaseTarget = config.Get("ReleaseTarget"),
+						Path = config.Get("Path"),
+						Version = config.Get("Version"),
+						Setup = config.Get("Setup"),
+					};
 					break;
 				case "Plugin":
 					var items = new List<PluginItem>();

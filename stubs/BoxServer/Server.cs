@@ -25,6 +25,7 @@ namespace BoxServer
 			Http = new WebService(http_port);
 			Soap = new WebService(soap_port);
 			new SiteServer(Data, Record).Register(Http);
+			new UpdateServer(Data, Record).Register(Http);
 			SoapServer.RegisterSoapObject(Soap, "/BRAVEVAN.Common", new CorporateSites(Data));
 		}
 

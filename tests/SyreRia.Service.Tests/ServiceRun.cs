@@ -37,6 +37,7 @@ namespace SyreRia.Service.Tests
 				: new ProcessStartInfo("mono", host + " --CONSOLE");
 			log_start = File.Exists(log) ? ReadShared(log).Length : 0;
 			info.WorkingDirectory = Folder;
+			info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
 			Process = Process.Start(info);
