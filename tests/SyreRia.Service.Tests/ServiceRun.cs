@@ -29,7 +29,11 @@ namespace SyreRia.Service.Tests
 			Run("/bin/sh", Path.Combine(Top, "run-service.sh") + " --layout-only " + Folder);
 		}
 
-		public ServiceRun Start(bool service_mode = false)
+		/// <summary>
+		/// With own_temp, the service's temporary folder (where it downloads the setup) is tmp/ in Folder; the
+		/// named pipe lies in the temporary folder too, so a pipe client must then share it
+		/// </summary>
+		public ServiceRun Start(bool service_mode = false, bool own_temp = false)
 		{
 			string host = Path.Combine(Install, "Service", "SyreRia.Service.exe");
 			ProcessStartInfo info = service_mode
@@ -37,7 +41,8 @@ namespace SyreRia.Service.Tests
 				: new ProcessStartInfo("mono", host + " --CONSOLE");
 			log_start = File.Exists(log) ? ReadShared(log).Length : 0;
 			info.WorkingDirectory = Folder;
-			info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
+			if (own_temp)
+				info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
 			Process = Process.Start(info);

@@ -36,7 +36,7 @@ namespace SyreRia.Service.Tests
 			{
 				using (ServiceRun run = new ServiceRun())
 				{
-					run.Start().WaitFor("Successfully started webservice");
+					run.Start(own_temp: true).WaitFor("Successfully started webservice");
 					ServiceRun.UserStatus("alice");
 					run.WaitFor("The new version of the SyreRia has been successfully downloaded");
 					WaitForRequest(box, "Setup downloads.vendor.example/SyreRia/Windows/stable/SyreRia_Setup.exe");
@@ -76,7 +76,7 @@ namespace SyreRia.Service.Tests
 			{
 				using (ServiceRun run = new ServiceRun())
 				{
-					run.Start().WaitFor("Successfully started webservice");
+					run.Start(own_temp: true).WaitFor("Successfully started webservice");
 					ServiceRun.UserStatus("alice");
 					// the box is asked first, then the vendor's server of the release target
 					WaitForRequest(box, "Setup site1.mybox.example/SyreRia/Windows/SyreRia_Setup.version");
@@ -98,7 +98,7 @@ namespace SyreRia.Service.Tests
 		{
 			using (ServiceRun run = new ServiceRun())
 			{
-				run.Start().WaitFor("Successfully started webservice");
+				run.Start(own_temp: true).WaitFor("Successfully started webservice");
 				ServiceRun.UserStatus("alice");
 				run.WaitFor("Failed to retrieve KiBox services version string");
 				Assert.Contains("Update: False", ServiceRun.UserStatus("alice"));
@@ -116,7 +116,7 @@ namespace SyreRia.Service.Tests
 				using (UiListener bob = new UiListener(10051))
 				using (ServiceRun run = new ServiceRun())
 				{
-					run.Start().WaitFor("Successfully started webservice");
+					run.Start(own_temp: true).WaitFor("Successfully started webservice");
 					ServiceRun.UserStatus("alice");
 					ServiceRun.UserStatus("bob", 10051);
 					run.WaitFor("dispatching the UpdatePending event");
