@@ -14,7 +14,6 @@ namespace SyreRia.Common.BRAVEVANCommon
 	public class BRAVEVANCommon : SoapHttpClientProtocol
 	{
 		[SoapDocumentMethod("http://tempuri.org/GetCorporateSites", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-		[return: XmlArray]
 		public SiteData[] GetCorporateSites()
 		{
 			object[] results = this.Invoke("GetCorporateSites", new object[0]);
