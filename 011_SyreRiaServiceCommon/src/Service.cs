@@ -347,7 +347,8 @@ namespace SyreRia.Service.Common
         protected override void Execute()
         {
             DispatchWebservicePortThread = new Thread(new ThreadStart(DispatchWebservicePort));
-            // Its abort may not reach a thread waiting for a pipe client: it must not keep the process alive on stop
+            // Not aborted on stop: under Mono, closing the pipe of a thread aborted while it waits for a client hangs
+            // the process; as a background thread it ends with the process
             DispatchWebservicePortThread.IsBackground = true;
             DispatchWebservicePortThread.Start();
 
@@ -422,7 +423,6 @@ namespace SyreRia.Service.Common
             finally
             {
                 this.WebService.Stop();
-                DispatchWebservicePortThread.Abort();
             }
         }
 
