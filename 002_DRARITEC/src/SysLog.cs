@@ -11,7 +11,7 @@ namespace DRARITEC
 	/// </summary>
 	public static class SysLog
 	{
-		public static string Source = "SyreRia";
+		private const string Source = "SyreRia";
 
 		public static void Error(string format, params object[] args)
 		{

@@ -11,7 +11,7 @@ namespace SyreRia.UI.Common
 	{
 		private static readonly string[] LanguageCodes = new string[] { "en", "fr" };
 
-		public static CultureInfo Culture { get; private set; } = Array.IndexOf(LanguageCodes, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) >= 0
+		public static CultureInfo Culture { get; } = Array.IndexOf(LanguageCodes, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) >= 0
 			? CultureInfo.CurrentUICulture
 			: new CultureInfo(LanguageCodes[0]);
 

@@ -39,7 +39,7 @@ namespace SyreRia.Service.Tests
 			return ServiceRun.Post("/StartVPN", string.Format("{0}&{1}&{2}", HttpUtility.UrlEncode(dns), HttpUtility.UrlEncode(login), HttpUtility.UrlEncode(CryptoUtils.EncryptString(password))));
 		}
 
-		private static string State(VPNStatus status, VPNError error)
+		internal static string State(VPNStatus status, VPNError error)
 		{
 			return string.Format("{0};{1}", (int)status, (int)error);
 		}
@@ -97,14 +97,9 @@ namespace SyreRia.Service.Tests
 				run.Start().WaitFor("Successfully started webservice");
 				ServiceRun.UserStatus("alice");
 				VPNTests.StartVPN("site1", "alice", "S3cret+pw/1");
-				ui.WaitForStates(State(), "1;" + (int)VPNError.MissingTAPDevice);
+				ui.WaitForStates(VPNTests.State(VPNStatus.Initializing, VPNError.None), VPNTests.State(VPNStatus.Disconnected, VPNError.MissingTAPDevice));
 				run.Exit();
 			}
-		}
-
-		private static string State()
-		{
-			return string.Format("{0};{1}", (int)VPNStatus.Initializing, (int)VPNError.None);
 		}
 	}
 }

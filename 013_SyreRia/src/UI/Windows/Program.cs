@@ -166,7 +166,7 @@ namespace SyreRia.UI.Windows
             {
                 // GetInstallationPath can return null. Path.Combine then throws, which lands in
                 // the last catch with exit code 3.
-                Common.InstallUtils.ExecuteAssemblyMethod(Path.Combine(Common.InstallUtils.GetInstallationPath(), Path.Combine("UI", "SyreRia.UI.Windows.Bin.dll")), "SyreRia.UI.Windows.AppInstance", "Start", new object[] { e.Args });
+                Common.InstallUtils.ExecuteAssemblyMethod(Path.Combine(Common.InstallUtils.GetInstallationPath(), "UI", "SyreRia.UI.Windows.Bin.dll"), "SyreRia.UI.Windows.AppInstance", "Start", new object[] { e.Args });
             }
             catch (Common.SyreRiaLogInitializationException)
             {
