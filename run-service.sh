@@ -28,6 +28,10 @@ chmod +x "$install/tapinstall.exe"
 [ "$mode" = layout ] && exit 0
 cd "$dir"
 if [ "$mode" = service ]; then
-	exec mono-service -l:"$dir/SyreRia.Service.lock" -d:"$dir" "$install/Service/SyreRia.Service.exe" "$@"
+	# mono-service refuses to start while its lock file exists, and the service ends its process before
+	# mono-service removes the lock: a lock whose service process is gone is removed first
+	lock="$dir/SyreRia.Service.lock"
+	if [ -f "$lock" ] && ! grep -qs SyreRia.Service.exe "/proc/$(cat "$lock")/cmdline"; then rm -f "$lock"; fi
+	exec mono-service -l:"$lock" -d:"$dir" "$install/Service/SyreRia.Service.exe" "$@"
 fi
 exec mono "$install/Service/SyreRia.Service.exe" --CONSOLE "$@"

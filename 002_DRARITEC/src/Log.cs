@@ -232,6 +232,7 @@ namespace DRARITEC
          remote_log_url = url;
          remote_log_thread = new Thread(RemoteLogThreadProc);
          remote_log_thread.Name = "RemoteLogThread";
+         remote_log_thread.IsBackground = true;
          remote_log_thread.Start();
       }
       public static void StopRemoteLog()

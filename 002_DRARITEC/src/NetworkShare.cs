@@ -39,7 +39,7 @@ namespace DRARITEC
             ZERO =               0x000000000
         }
 
-        [DllImport("mpr.dll")]
+        [DllImport("mpr.dll", CharSet = CharSet.Auto)]
         public static extern uint WNetAddConnection3(IntPtr hwndOwner, ref NETRESOURCE lpNetResource, string lpPassword, string lpUserName, WNetAddConnectionFlags dwFlags);
 
         [DllImport("mpr.dll")]

@@ -134,9 +134,9 @@ namespace DRARITEC
             try
             {
 				if (!LoadSection(config_file,GetConfigSection(config_class), config_class))
-					Save(config_class);					
+					Save(config_class, config_file);					
             }
-            catch (FileNotFoundException) { Log.Warning("No config file found at location {0}. Using default settings...", config_file); Save(config_class); }
+            catch (FileNotFoundException) { Log.Warning("No config file found at location {0}. Using default settings...", config_file); Save(config_class, config_file); }
 
             // Call the ConfigLoaded static method defined in the section
             var config_loaded = config_class.GetMethod("ConfigLoaded", Type.EmptyTypes);

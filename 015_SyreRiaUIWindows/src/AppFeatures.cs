@@ -530,11 +530,10 @@ namespace SyreRia.UI.Windows
         }
         protected override void HandleUserStatusResult(string[] result_lines)
         {
-            // The prefix is 19 characters, and Substring(20) also skips the character after the
-            // colon. "VPNDriversVersions: 9.1,9.2" gives "9.1,9.2". The line must be at least 20
-            // characters long.
+            // The versions follow the 19-character prefix; CheckOpenVPNDriversVersion trims each one.
+            // "VPNDriversVersions: 9.1, 9.2" gives "9.1" and "9.2"; "VPNDriversVersions:" (no adapter) gives "".
             string versions = result_lines.FirstOrDefault(p => p.StartsWith("VPNDriversVersions:"));
-            if (!string.IsNullOrEmpty(versions) && !SyreRia.Common.Utils.CheckOpenVPNDriversVersion(versions.Substring(20).Split(',')))
+            if (!string.IsNullOrEmpty(versions) && !SyreRia.Common.Utils.CheckOpenVPNDriversVersion(versions.Substring(19).Split(',')))
             {
                 ShowDialog(ApplicationStrings.Warning,
                            ApplicationStrings.MsgOpenVPNDriversUpdateNeeded,

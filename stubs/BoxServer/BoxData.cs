@@ -44,14 +44,29 @@ namespace BoxServer
 	public class BoxData
 	{
 		public string BoxSite;
-		public List<SiteInfo> Sites = new List<SiteInfo>();
-		public List<UserInfo> Users = new List<UserInfo>();
-		public List<Plugin> Plugins = new List<Plugin>();
-		public UpdateInfo Update = new UpdateInfo();
+		public List<SiteInfo> Sites;
+		public List<UserInfo> Users;
+		public List<Plugin> Plugins;
+		public UpdateInfo Update;
+		private readonly string IniPath;
 
 		public BoxData(string ini_path)
 		{
-			var source = new IniConfigSource(ini_path);
+			IniPath = ini_path;
+			Load();
+		}
+
+		/// <summary>
+		/// Reads the data file anew (the box's RefreshCache)
+		/// </summary>
+		public void Load()
+		{
+			BoxSite = null;
+			Sites = new List<SiteInfo>();
+			Users = new List<UserInfo>();
+			Plugins = new List<Plugin>();
+			Update = new UpdateInfo();
+			var source = new IniConfigSource(IniPath);
 			foreach (IConfig config in source.Configs)
 			{
 				string[] name = config.Name.Split(new char[] { ' ' }, 2);

@@ -1,4 +1,5 @@
-// Stand-in for the box's SOAP service BRAVEVAN.Common (port 10010): the corporate sites, the box's own marked This.
+// Stand-in for the box's SOAP service BRAVEVAN.Common (port 10010): the corporate sites, the box's own marked This,
+// and RefreshCache, which reads the data file anew.
 using System.Linq;
 using System.Web.Services;
 using System.Web.Services.Protocols;
@@ -23,6 +24,15 @@ namespace BoxServer
 		public SiteData[] GetCorporateSites()
 		{
 			return Data.Sites.Select(p => new SiteData { DNS = p.Dns, This = p.Dns == Data.BoxSite, LanIpAddress = p.LanIpAddress }).ToArray();
+		}
+
+		/// <summary>
+		/// The tray menu's Refresh: the box reads its data anew, so that a change shows on the next request
+		/// </summary>
+		[WebMethod]
+		public void RefreshCache()
+		{
+			Data.Load();
 		}
 	}
 }

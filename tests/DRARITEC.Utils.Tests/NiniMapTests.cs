@@ -42,5 +42,27 @@ namespace DRARITEC.Tests
 				File.Delete(file);
 			}
 		}
+
+		[Fact]
+		public void LoadFromANamedMissingFileCreatesItAndLeavesTheMainIniAlone()
+		{
+			string main = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+			string named = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+			string previous = NiniMap.ConfigFile;
+			try
+			{
+				File.WriteAllText(main, "[Other]\nKey = 1\n");
+				NiniMap.ConfigFile = main;
+				NiniMap.Load(typeof(SampleConfig), named);
+				Assert.Contains("[Sample]", File.ReadAllText(named));
+				Assert.Equal("[Other]\nKey = 1\n", File.ReadAllText(main));
+			}
+			finally
+			{
+				NiniMap.ConfigFile = previous;
+				File.Delete(main);
+				File.Delete(named);
+			}
+		}
 	}
 }

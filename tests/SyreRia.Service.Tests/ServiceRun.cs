@@ -21,7 +21,7 @@ namespace SyreRia.Service.Tests
 		public string Install { get { return Path.Combine(Folder, "Torritec", "SyreRia"); } }
 		public Process Process;
 		private readonly StringBuilder output = new StringBuilder();
-		private static readonly string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritec", "SyreRia", "SyreRia.Service.log");
+		public static readonly string LogFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritec", "SyreRia", "SyreRia.Service.log");
 		private int log_start;
 
 		public ServiceRun()
@@ -33,13 +33,10 @@ namespace SyreRia.Service.Tests
 		/// With own_temp, the service's temporary folder (where it downloads the setup) is tmp/ in Folder; the
 		/// named pipe lies in the temporary folder too, so a pipe client must then share it
 		/// </summary>
-		public ServiceRun Start(bool service_mode = false, bool own_temp = false)
+		public ServiceRun Start(bool own_temp = false)
 		{
-			string host = Path.Combine(Install, "Service", "SyreRia.Service.exe");
-			ProcessStartInfo info = service_mode
-				? new ProcessStartInfo("mono-service", string.Format("-l:{0}/lock -d:{0} --no-daemon {1}", Folder, host))
-				: new ProcessStartInfo("mono", host + " --CONSOLE");
-			log_start = File.Exists(log) ? ReadShared(log).Length : 0;
+			ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Install, "Service", "SyreRia.Service.exe") + " --CONSOLE");
+			log_start = File.Exists(LogFile) ? ReadShared(LogFile).Length : 0;
 			info.WorkingDirectory = Folder;
 			if (own_temp)
 				info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
@@ -62,7 +59,7 @@ namespace SyreRia.Service.Tests
 		{
 			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
 			{
-				if (Output.Contains(text) || (File.Exists(log) && ReadShared(log).Substring(log_start).Contains(text)))
+				if (Output.Contains(text) || (File.Exists(LogFile) && ReadShared(LogFile).Substring(log_start).Contains(text)))
 					return;
 			}
 			throw new TimeoutException("Service did not log '" + text + "':\n" + Output);

@@ -1,7 +1,10 @@
+using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace SyreRia.Service.Tests
@@ -66,15 +69,24 @@ namespace SyreRia.Service.Tests
 		}
 
 		[Fact]
-		public void RunsAndStopsUnderMonoService()
+		public void RunsStopsAndStartsAgainUnderMonoService()
 		{
-			using (ServiceRun run = new ServiceRun())
+			// as the README starts and stops it: run-service.sh --service leaves mono-service in the background in run/
+			string lock_file = Path.Combine(ServiceRun.Top, "run", "SyreRia.Service.lock");
+			string stopping = Regex.Escape("[SyreRia.Service] Stopping application...");
+			int stops = File.Exists(ServiceRun.LogFile) ? Regex.Matches(ServiceRun.ReadShared(ServiceRun.LogFile), stopping).Count : 0;
+			for (int start = 1; start <= 2; start++)
 			{
-				run.Start(service_mode: true).WaitFor("Successfully started webservice on port 10020");
-				Assert.Contains("Reboot: False", ServiceRun.UserStatus("alice"));
-				ServiceRun.Run("/bin/kill", File.ReadAllText(Path.Combine(run.Folder, "lock")).Trim());
-				Assert.True(run.Process.WaitForExit(30000), run.Output);
-				run.WaitFor("[SyreRia.Service] Stopping application...");
+				ServiceRun.Run("/bin/sh", Path.Combine(ServiceRun.Top, "run-service.sh") + " --service");
+				string status = null;
+				for (DateTime end = DateTime.Now.AddSeconds(30); status == null && DateTime.Now < end; Thread.Sleep(500))
+					try { status = ServiceRun.UserStatus("alice"); } catch (WebException) { }
+				string pid = File.ReadAllText(lock_file).Trim();
+				ServiceRun.Run("/bin/kill", pid);
+				Assert.Contains("Reboot: False", status);
+				for (DateTime end = DateTime.Now.AddSeconds(30); Directory.Exists("/proc/" + pid); Thread.Sleep(200))
+					Assert.True(DateTime.Now < end, "service did not stop");
+				Assert.Equal(stops + start, Regex.Matches(ServiceRun.ReadShared(ServiceRun.LogFile), stopping).Count);
 			}
 		}
 	}

@@ -106,6 +106,7 @@ namespace SyreRia.UI.Windows
                     CopyFile(source_directory, target_directory, "SyreRia.UI.Windows.exe.config");
                     CopyFile(source_directory, target_directory, "DRARITEC.Utils.dll");
                     CopyFile(source_directory, target_directory, "Microsoft.Win32.TaskScheduler.dll");
+                    CopyFile(source_directory, target_directory, "Nini.dll");
 
                     CopyFile(source_directory, target_directory, @"fr/SyreRia.UI.Windows.resources.dll");
 
