@@ -123,8 +123,9 @@ namespace DRARITEC.OpenVPN.Tests
 			{
 				client.Start();
 				Assert.True(client.WaitFor(s => s.Contains(State.Connected), 30), string.Join(",", client.States));
-				Assert.Equal(new[] { State.Connecting, State.Wait, State.Authenticating, State.GettingConfiguration, State.AssigningAddress, State.Connected },
-					client.States.Take(6).ToArray());
+				// openvpn reports GET_CONFIG only when it has to wait for the pushed options: allowed after Authenticating, not required.
+				Assert.Equal(new[] { State.Connecting, State.Wait, State.Authenticating, State.AssigningAddress, State.Connected },
+					client.States.Take(6).Where((s, i) => i != 3 || s != State.GettingConfiguration).Take(5).ToArray());
 				Assert.Equal(IPAddress.Parse("198.18.0.2"), client.VPNAddress);
 				Assert.Equal(IPAddress.Loopback, client.RemoteAddress);
 
