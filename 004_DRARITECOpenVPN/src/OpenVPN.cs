@@ -610,7 +610,8 @@ namespace DRARITEC.OpenVPN {
 			this.running = false;
 
 			if (!this.process.HasExited) {
-				this.process.Kill();
+				// openvpn can end by itself between the HasExited check and the kill.
+				try { this.process.Kill(); } catch (InvalidOperationException) { }
 				this.process.WaitForExit();
 			}
 
