@@ -24,6 +24,6 @@ namespace SyreRia.Common
 
 		public const string DispatchWebservicePortPipeName = "SyreRia.Service.DispatchWebservicePort";
 
-		public const string RemoteSupportToolWindowsDownloadUrl = "http://downloads.support-tools.example/TeamViewerQS_fr.exe";
+		public const string RemoteSupportToolWindowsDownloadUrl = "https://downloads.support-tools.example/TeamViewerQS_fr.exe";
 	}
 }

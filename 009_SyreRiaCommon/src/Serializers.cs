@@ -57,7 +57,11 @@ namespace SyreRia.Common
 			while (index < input.Length)
 			{
 				index = input.IndexOf(separator, index);
-				if (index > 0 && input[index - 1] == escape_character)
+				// The separator is escaped when an odd number of escape characters stands before it
+				int escapes = 0;
+				while (index - escapes > 0 && input[index - escapes - 1] == escape_character)
+					escapes++;
+				if (escapes % 2 == 1)
 				{
 					index += separator.Length;
 				}

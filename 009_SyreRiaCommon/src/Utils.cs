@@ -89,6 +89,11 @@ namespace SyreRia.Common
                 ZipEntry e;
                 while((e = s.GetNextEntry()) != null)
                 {
+                    // An entry whose path leads outside the extraction folder is skipped
+                    if(!Path.GetFullPath(Path.Combine(extract_path, e.ToString())).StartsWith(Path.GetFullPath(extract_path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    {
+                        continue;
+                    }
                     if(e.IsDirectory)
                     {
                         Directory.CreateDirectory(Path.Combine(extract_path, e.ToString()));

@@ -102,6 +102,21 @@ namespace SyreRia.Common.Tests
 		}
 
 		[Fact]
+		public void ZipEntriesAreExtractedInsideTheTargetFolderOnly()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "zip-" + Guid.NewGuid().ToString("N")), zip = dir + ".zip";
+			using (var z = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(zip)) { NameTransform = null })
+				foreach (string name in new[] { "a/b.txt", "../" + Path.GetFileName(dir) + "-out.txt" })
+				{
+					z.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(name));
+					z.WriteByte(65);
+				}
+			SyreRia.Common.Utils.ExtractZipFile(zip, dir);
+			Assert.Equal("A", File.ReadAllText(Path.Combine(dir, "a", "b.txt")));
+			Assert.False(File.Exists(dir + "-out.txt"));
+		}
+
+		[Fact]
 		public void OpenVPNEndpointComesFromTheSrvRecord()
 		{
 			using (Process dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --no-resolv --no-hosts --user=root --listen-address=127.0.0.1 --bind-interfaces --port=53 --srv-host=_openvpn._udp.site1.boxes.example,vpn.site1.boxes.example,1194") { UseShellExecute = false }))
