@@ -46,7 +46,7 @@ namespace SyreRia.UI.Common
 			NextBRAVEVANCommonPingTimeOut = DateTime.MaxValue;
 			NewVersionAvailableTimestamp = DateTime.MinValue;
 
-			CommunicationKey = Guid.Empty.ToString();
+			CommunicationKey = Guid.NewGuid().ToString();
 
 			WebService = new WebService(10050);
 			WebService.OnError += WebService_OnError;

@@ -119,11 +119,6 @@ namespace SyreRia.UI.Common
             this.InternetDetected = true;
             this.VPNStatus = SyreRia.Common.VPNStatus.Unknown;
             this.Notifications = new List<PluginMessage>();
-
-            //// Hook up system events.
-            SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
-            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += new System.Net.NetworkInformation.NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
-            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += new System.Net.NetworkInformation.NetworkAvailabilityChangedEventHandler(NetworkChange_NetworkAvailabilityChanged);
         }
         
         public event ConnectionChangedEventHandler ConnectionChanged;
@@ -150,6 +145,10 @@ namespace SyreRia.UI.Common
                 throw new Exception("Network connection thread is already started");
             }
             this.Terminate.Reset();
+            //// Hook up system events.
+            SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += new System.Net.NetworkInformation.NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += new System.Net.NetworkInformation.NetworkAvailabilityChangedEventHandler(NetworkChange_NetworkAvailabilityChanged);
             this.DetectionThread = new System.Threading.Thread(BackgroundDetection);
             this.DetectionThread.Name = "NetworkConnectionDetectionThread";
             this.DetectionThread.Start();            
@@ -163,6 +162,9 @@ namespace SyreRia.UI.Common
             this.Terminate.Set();
             this.DetectionThread.Join();
             this.DetectionThread = null;
+            SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
             if (this.VPNInUse)
             {
                 this.StopVPN();

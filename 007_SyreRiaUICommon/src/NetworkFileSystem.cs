@@ -272,6 +272,8 @@ namespace SyreRia.UI.Common
 							}
 
 							this.Features.PrepareNetworkShares(this.NetworkShares, this.UserNetworkShare);      // to be called third, when multiple drive letters are available
+							// A share left without a drive letter means there were too few free ones
+							this.NetworkSharePreparationError = this.NetworkShares.Any(p => p.LocalPath == null) ? ApplicationStrings.MsgNFSNotEnoughDriveLetters : null;
 
 							foreach (NetworkShareDescription network_share in this.NetworkShares)
 							{

@@ -204,6 +204,16 @@ namespace SyreRiaUI.Tests
 		}
 
 		[Fact]
+		public void BeforeLoginTheListenerRefusesTheEmptyKey()
+		{
+			using (var features = new RecordingFeatures())
+			{
+				features.Start();
+				Assert.StartsWith("Invalid value for 'key'", NetworkUtils.ExecuteLocalClientWebRequest(10050, string.Format("/NotifyEvent?id={0}&key={1}", (int)NotifyEvent.WarningRebootNeeded, Guid.Empty), ""));
+			}
+		}
+
+		[Fact]
 		public void OffSiteTheVpnStartsAndOnACorporateSiteItStops()
 		{
 			int starts = Env.ServiceRequestsTo("/StartVPN").Length;
