@@ -100,7 +100,9 @@ namespace DRARITEC.OpenVPN {
 
 						this.client_connection.UpdateAddress(ip);
 
-						this.ChangeClientState(this.client_connection, State.AssigningAddress);
+						// The address usually comes after the connection is established, which it leaves Connected
+						if (this.client_connection.State != State.Connected)
+							this.ChangeClientState(this.client_connection, State.AssigningAddress);
 					}
 					else if (status == "ENV") {
 						// ENV,END closes the environment block; credentials are checked only then,

@@ -54,6 +54,7 @@ namespace DRARITEC.OpenVPN.Tests
 		public readonly int Port;
 		internal readonly TestServer Server;
 		internal readonly List<ClientConnection> Connected = new List<ClientConnection>();
+		internal readonly List<State> ClientStates = new List<State>();
 		public int TrafficEvents;
 
 		static void OpenSsl(string dir, string args)
@@ -80,6 +81,8 @@ namespace DRARITEC.OpenVPN.Tests
 			Server = new TestServer(Port, Dir);
 			Server.ClientStateChanged += (s, e) =>
 			{
+				lock (ClientStates)
+					ClientStates.Add(e.Connection.State);
 				lock (Connected)
 					if (e.Connection.State == State.Connected && !Connected.Contains(e.Connection))
 					{
@@ -138,6 +141,9 @@ namespace DRARITEC.OpenVPN.Tests
 					Thread.Sleep(100);
 				Assert.True(client.InBytes > 0 && client.OutBytes > 0);
 				Assert.True(fx.TrafficEvents > 0);
+				// the connection, once Connected, stays so when the server reports its address
+				lock (fx.ClientStates)
+					Assert.Equal(new[] { State.Connected }, fx.ClientStates.SkipWhile(s => s != State.Connected).Distinct().ToArray());
 
 				client.Stop();
 				Assert.True(client.WaitFor(s => s.Last() == State.Disconnected, 10));
