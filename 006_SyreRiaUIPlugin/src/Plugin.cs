@@ -30,15 +30,15 @@ namespace SyreRia.UI.Plugin
 
         public static Plugin[] Deserialize(string data)
         {
-            // Empty parts are removed, so an empty name or item list throws off the pairing and
-            // trips the odd-count check below.
-            string[] data_elements = Serializers.Split(data, ";", '\\').Where(p => p.Length > 0).ToArray();
-            if (data_elements.Length % 2 != 0)
+            // Each plugin gives a name and an item list, either of which may be empty, and the part
+            // after the last ';' must be empty.
+            string[] data_elements = Serializers.Split(data, ";", '\\').ToArray();
+            if (data_elements.Length % 2 != 1 || data_elements.Last().Length > 0)
             {
                 throw new System.Exception("Cannot deserialize Plugin data: invalid syntax");
             }
             List<Plugin> plugins = new List<Plugin>();
-            for (int i = 0; i < data_elements.Length; i+= 2)
+            for (int i = 0; i < data_elements.Length - 1; i+= 2)
             {
                 Plugin plugin = new Plugin();
                 plugin.Name = Serializers.Unescape(data_elements[i]);

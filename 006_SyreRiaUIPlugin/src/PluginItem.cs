@@ -30,6 +30,9 @@ namespace SyreRia.UI.Plugin
 
         public static string Serialize(PluginItem[] plugin_items)
         {
+            // An item whose children were never set has none
+            if (plugin_items == null)
+                plugin_items = new PluginItem[0];
             string data = string.Empty;
             foreach (PluginItem plugin_item in plugin_items)
             {

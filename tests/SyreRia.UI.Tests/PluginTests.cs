@@ -22,17 +22,19 @@ namespace SyreRiaUI.Tests
 					new PluginItem { Name = "contacts", Label = "Contacts", PanelUrl = "", Width = 640, Height = 480, Items = new PluginItem[0] },
 				} },
 				new Plugin { Name = "Phone", Items = new PluginItem[0] },
+				new Plugin { Name = "", Items = new[] { new PluginItem { Name = "leaf", Label = "Leaf" } } },
 			};
 
 			var back = Plugin.Deserialize(Plugin.Serialize(plugins));
 
-			Assert.Equal(new[] { "Mail; Calendar", "Phone" }, back.Select(p => p.Name));
+			Assert.Equal(new[] { "Mail; Calendar", "Phone", "" }, back.Select(p => p.Name));
 			var inbox = back[0].Items[0];
 			Assert.Equal(new object[] { "inbox", "Inbox, unread", "http://paris.sites.example/Mail?a=1&b={user_login}", 800, 600 }, new object[] { inbox.Name, inbox.Label, inbox.PanelUrl, inbox.Width, inbox.Height });
 			Assert.Equal("Sub\\folder", inbox.Items.Single().Label);
 			Assert.Equal(2, inbox.Items[0].Height);
 			Assert.Equal("contacts", back[0].Items[1].Name);
 			Assert.Empty(back[1].Items);
+			Assert.Empty(back[2].Items.Single().Items);
 		}
 
 		[Fact]
