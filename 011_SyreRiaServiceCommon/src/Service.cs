@@ -350,7 +350,6 @@ namespace SyreRia.Service.Common
             // Not aborted on stop: under Mono, closing the pipe of a thread aborted while it waits for a client hangs
             // the process; as a background thread it ends with the process
             DispatchWebservicePortThread.IsBackground = true;
-            DispatchWebservicePortThread.Start();
 
             try
             {
@@ -379,6 +378,8 @@ namespace SyreRia.Service.Common
                 }
 
                 Log.Info("Successfully started webservice on port {0}", this.WebservicePort);
+                // Clients are given the port only once the webservice listens on it
+                DispatchWebservicePortThread.Start();
 
                 foreach (SubService svc in SubServices)
                 {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 using SyreRia.Common;
 
@@ -228,6 +229,8 @@ namespace SyreRia.Service.Common
             response.WriteLine("Version: {0}", Version);
         }
 
+        // Synchronized: a request and the update thread cannot both take the pending update
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void InstallUpdate()
         {
             if (has_update)

@@ -270,9 +270,11 @@ namespace SyreRia.Service.Common
                     process.StartInfo.RedirectStandardError = true;
                     process.StartInfo.RedirectStandardInput = true;
                     process.Start();
+                    // Both outputs are read while the tool runs, so a full pipe cannot block it
+                    process.BeginErrorReadLine();
+                    string output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
-                    string output = process.StandardOutput.ReadToEnd();
                     process.Close();
                     string[] lines = output.Split('\n');
 
@@ -324,9 +326,11 @@ namespace SyreRia.Service.Common
                     process.StartInfo.RedirectStandardError = true;
                     process.StartInfo.RedirectStandardInput = true;
                     process.Start();
+                    // Both outputs are read while the tool runs, so a full pipe cannot block it
+                    process.BeginErrorReadLine();
+                    string output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
 
-                    string output = process.StandardOutput.ReadToEnd();
                     process.Close();
                     string[] lines = output.Split('\n');
 
@@ -436,6 +440,10 @@ namespace SyreRia.Service.Common
                     UpdateState(VPNStatus.Disconnected, VPNError.ConnectionFailure);
                     return;
                 }
+
+                // A client still running from an earlier request is stopped first
+                if (vpn_client != null)
+                    StopVPN();
 
                 // Update VPN state
                 UpdateState(VPNStatus.Initializing, VPNError.None);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -65,6 +66,30 @@ namespace SyreRia.Service.Tests
 			finally
 			{
 				taken.Stop();
+			}
+		}
+
+		[Fact]
+		public void ReadsTheDriverVersionsOfAThousandAdapters()
+		{
+			// tapinstall then writes more than a pipe holds
+			string batch = Path.GetTempFileName();
+			File.WriteAllLines(batch, Enumerable.Range(1, 1000).Select(i => "tuntap add dev many" + i + " mode tun"));
+			ServiceRun.Run("/sbin/ip", "-batch " + batch);
+			try
+			{
+				using (ServiceRun run = new ServiceRun())
+				{
+					run.Start().WaitFor("Successfully started webservice");
+					Assert.Contains("VPNDriversVersions: 9.0.0.21, 9.0.0.21,", ServiceRun.UserStatus("alice"));
+					run.Exit();
+				}
+			}
+			finally
+			{
+				File.WriteAllLines(batch, Enumerable.Range(1, 1000).Select(i => "tuntap del dev many" + i + " mode tun"));
+				ServiceRun.Run("/sbin/ip", "-batch " + batch);
+				File.Delete(batch);
 			}
 		}
 

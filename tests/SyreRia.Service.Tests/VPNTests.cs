@@ -55,6 +55,9 @@ namespace SyreRia.Service.Tests
 				StartVPN("site1", "alice", "S3cret+pw/1");
 				ui.WaitForStates(State(VPNStatus.Initializing, VPNError.None), State(VPNStatus.Connecting, VPNError.None), State(VPNStatus.Connected, VPNError.None));
 				Assert.Contains("/SyreRia.UI/NotifyEvent id=" + (int)NotifyEvent.VPNStatusChanged + " key=key-alice 4;0", ui.Events);
+				// a second start while connected stops the running client before the new one comes up
+				StartVPN("site1", "alice", "S3cret+pw/1");
+				ui.WaitForStates(State(VPNStatus.Connected, VPNError.None), State(VPNStatus.Disconnected, VPNError.None), State(VPNStatus.Initializing, VPNError.None), State(VPNStatus.Connected, VPNError.None));
 				ServiceRun.Post("/StopVPN", string.Empty);
 				ui.WaitForStates(State(VPNStatus.Connected, VPNError.None), State(VPNStatus.Disconnected, VPNError.None));
 				run.Exit();
