@@ -85,7 +85,7 @@ namespace SyreRia.Common
 					// Try to get the path by analyzing content of the Program Files/Torritec/SyreRia folder
 					try
 					{
-						string[] folders = Directory.GetDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Torritec", "SyreRia")).OrderByDescending(p => p).ToArray(); // Get the folder with the highest version number: first sorted by descending order, than the first folder in this array is the one with the highest version number
+						string[] folders = Directory.GetDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Torritec", "SyreRia")).OrderByDescending(p => Version.TryParse(Path.GetFileName(p), out Version v) ? v : new Version()).ToArray(); // Get the folder with the highest version number: first sorted by descending order, than the first folder in this array is the one with the highest version number
 						foreach (string folder in folders)
 						{
 							string[] components = Path.GetFileName(folder).Split('.');

@@ -70,9 +70,9 @@ namespace SyreRia.Common
                     {
                         string possible_installation_path = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Torritec"), "SyreRia");
 
-                        // Subfolders are tried in descending order of name. The first whose name
+                        // Subfolders are tried in descending order of version. The first whose name
                         // has exactly four dot-separated parts is taken, e.g. "1.8.242.13472".
-                        foreach (var directory in Directory.GetDirectories(possible_installation_path).OrderByDescending(p => p).ToArray())
+                        foreach (var directory in Directory.GetDirectories(possible_installation_path).OrderByDescending(p => Version.TryParse(Path.GetFileName(p), out Version v) ? v : new Version()).ToArray())
                         {
                             var file_name = Path.GetFileName(directory);
                             var fields = file_name.Split('.');

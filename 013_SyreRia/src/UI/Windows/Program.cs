@@ -98,8 +98,8 @@ namespace SyreRia.UI.Windows
                 if (!Directory.Exists(target_directory_localization))
                     Directory.CreateDirectory(target_directory_localization);
                 // When the running file is the copy, both paths are equal and startup goes on.
-                // Otherwise the copy is refreshed, with existing files overwritten, then started,
-                // and this instance exits.
+                // Otherwise the copy is refreshed, with existing files overwritten, then started
+                // with the same arguments, and this instance exits.
                 if (target_directory != source_directory)
                 {
                     CopyFile(source_directory, target_directory, "SyreRia.UI.Windows.exe");
@@ -110,7 +110,7 @@ namespace SyreRia.UI.Windows
 
                     CopyFile(source_directory, target_directory, @"fr/SyreRia.UI.Windows.resources.dll");
 
-                    Process.Start(Path.Combine(target_directory, "SyreRia.UI.Windows.exe"));
+                    Process.Start(Path.Combine(target_directory, "SyreRia.UI.Windows.exe"), string.Join(" ", e.Args.Select(p => "\"" + p + "\"")));
                     Environment.Exit(0);
                 }
             }
