@@ -693,7 +693,7 @@ namespace SyreRia.UI.Windows
                 // Ensure the SyreRia service is running
                 try
                 {
-                    var sc = new ServiceController("SyreRia.Service");
+                    using (var sc = new ServiceController("SyreRia.Service"))
                     // Reading Status throws for a service that is not installed, which is caught
                     // below as a failure.
                     if (sc.Status != ServiceControllerStatus.Running)

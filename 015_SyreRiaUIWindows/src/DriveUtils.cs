@@ -166,7 +166,7 @@ namespace SyreRia.UI.Windows
                     // Entries sit back to back as NETRESOURCE structs, and their string fields
                     // point into the same buffer. Each struct must therefore be marshalled before
                     // the next call overwrites it.
-                    int item = buffer.ToInt32();
+                    long item = buffer.ToInt64();
 
                     for (int i = 0; i < count; i++)
                     {

@@ -58,7 +58,7 @@ namespace SyreRia.UI.Windows
 
         private void Title_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.ClickCount == 1)
+            if (e.ClickCount == 1 && e.ChangedButton == MouseButton.Left)
             {
                 DragMove();
             }

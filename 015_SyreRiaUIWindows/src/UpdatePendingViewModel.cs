@@ -22,9 +22,10 @@ namespace SyreRia.UI.Windows
 
         private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // Delay is clamped at 0. After 30 ticks it stays 0, and because the value no longer
-            // changes, no further notifications are raised.
+            // Delay is clamped at 0, where the countdown ends and the timer is released.
             Delay = Math.Max(Delay - 1, 0);
+            if (Delay == 0)
+                timer.Dispose();
         }
 
         private int delay = 30;

@@ -52,15 +52,16 @@ namespace SyreRia.UI.Windows
                     browser.Padding = new System.Windows.Forms.Padding(0);
 
                     wfh.Child = browser;
-                    // Kept hidden until the first LoadEnd, so nothing shows before a page has
-                    // finished loading or been replaced by the error page.
-                    wfh.Visibility = Visibility.Hidden;
 
                     // Only hosts bound to a StatusItem are registered as popups and tagged. Other
                     // hosts get a browser with no Tag, so the load handlers leave their visibility
                     // and height alone.
                     if ((wfh.DataContext != null) && (wfh.DataContext is StatusItem))
                     {
+                        // Kept hidden until the first LoadEnd, so nothing shows before a page has
+                        // finished loading or been replaced by the error page.
+                        wfh.Visibility = Visibility.Hidden;
+
                         StatusItem statusItem = wfh.DataContext as StatusItem;
                         WebBrowserPopup wb = new WebBrowserPopup
                                                  {

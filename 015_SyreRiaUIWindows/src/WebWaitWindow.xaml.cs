@@ -136,13 +136,13 @@ namespace SyreRia.UI.Windows
           if (ViewModelLocator.WaitStatic.RequestMethod == "POST")
           {
             postData = Xilium.CefGlue.CefPostData.Create();
-            // Each pair becomes its own element, with & before all but the first: a=1, b=2 give
-            // "a=1" and "&b=2", so a=1&b=2.
+            // Each URL-encoded pair becomes its own element, with & before all but the first: a=1,
+            // b=2 give "a=1" and "&b=2", so a=1&b=2.
             string sep = string.Empty;
             foreach (string key in ViewModelLocator.WaitStatic.RequestPostData.Keys)
             {
               var element = Xilium.CefGlue.CefPostDataElement.Create();
-              element.SetToBytes(System.Text.Encoding.UTF8.GetBytes(sep + key + "=" + ViewModelLocator.WaitStatic.RequestPostData[key]));
+              element.SetToBytes(System.Text.Encoding.UTF8.GetBytes(sep + Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(ViewModelLocator.WaitStatic.RequestPostData[key])));
               postData.Add(element);
               sep = "&";
             }
