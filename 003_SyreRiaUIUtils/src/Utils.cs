@@ -68,7 +68,7 @@ namespace SyreRia.UI.Utils
         {
             // The timestamp is joined to the raw format string before formatting, so braces in fmt
             // are placeholders and a literal brace in it must be doubled.
-            var line = string.Format("{0} {1}", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss"), fmt);
+            var line = string.Format("{0} {1}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), fmt);
             
             line = string.Format(line, args);
 

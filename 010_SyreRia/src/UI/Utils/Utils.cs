@@ -46,7 +46,7 @@ namespace SyreRia.UI.Utils
 
         public static void AddToLog(string fmt, params object[] args)
         {
-            string msg = string.Format(string.Format("{0} {1}", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss"), fmt), args);
+            string msg = string.Format(string.Format("{0} {1}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), fmt), args);
 
             Console.WriteLine(msg);
 
