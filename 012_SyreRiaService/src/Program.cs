@@ -128,14 +128,15 @@ namespace SyreRia.Service
                 // Set terminator
                 Server.GlobalTerminate.Set();
 
-                // Wait for background thread to complete
-                if (this.BackgroundThread != null)
+                // Wait for background thread to complete; read once, as the thread clears the field when it ends
+                Thread background_thread = this.BackgroundThread;
+                if (background_thread != null)
                 {
                     // Wait with timeout
-                    if (!this.BackgroundThread.Join(5000))
+                    if (!background_thread.Join(5000))
                     {
                         // Background did not terminate gracefully so kill it
-                        this.BackgroundThread.Abort();
+                        background_thread.Abort();
                     }
                 }
             }
