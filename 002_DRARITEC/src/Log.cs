@@ -206,12 +206,12 @@ namespace DRARITEC
       {
          LogItem[] items;
          // Copies the items under the lock, sends them without holding it, then removes only the
-         // count that was sent. Items added during the upload stay queued.
+         // items that were sent. Items added during the upload stay queued.
          lock (remote_log_items)
             items = remote_log_items.ToArray();
          if (RemoteLogProcess(items))
             lock (remote_log_items)
-               remote_log_items.RemoveRange(0, items.Length);
+               remote_log_items.RemoveAll(new HashSet<LogItem>(items).Contains);
       }
       public static void InitializeRemoteLog(string url, int send_delay, int check_delay, int maximum_entries)
       {
@@ -435,9 +435,12 @@ namespace DRARITEC
                string discard_key = text.Remove(discard_index);
                text = discard_key + text.Substring(discard_index + 1);
                string discard_value;
-               if (DiscardCache.TryGetValue(discard_key, out discard_value) && discard_value == text)
-                  return;
-               DiscardCache[discard_key] = text;
+               lock (DiscardCache)
+               {
+                  if (DiscardCache.TryGetValue(discard_key, out discard_value) && discard_value == text)
+                     return;
+                  DiscardCache[discard_key] = text;
+               }
             }
          }
 
@@ -854,14 +857,18 @@ namespace DRARITEC
                   TaskLogFile.LogFile.WriteLine("Reference count = {0}", TaskLogFile.ReferenceCount);
                   if (TaskLogFile.ReferenceCount <= 0)
                   {
+                     // Close clears the file name, so it is read first.
+                     string file_name = TaskLogFile.LogFile.LogFileName;
                      TaskLogFile.LogFile.Close();
                      // A delete_on_close flag takes effect only if it was given when the file was
                      // first created.
-                     if (TaskLogFile.DeleteOnClose && File.Exists(TaskLogFile.LogFile.LogFileName))
-                        File.Delete(TaskLogFile.LogFile.LogFileName);
+                     if (TaskLogFile.DeleteOnClose && File.Exists(file_name))
+                        File.Delete(file_name);
                      TaskLogFiles.Remove(TaskLogFile.Identifier);
                   }
-                  TaskLogFile = null;
+                  // The thread keeps its file while nested starts remain.
+                  if (TaskLogFile.ReferenceCount <= 0 || TaskLogIdentifier == null)
+                     TaskLogFile = null;
                }
             }
          }

@@ -170,8 +170,14 @@ namespace DRARITEC
             Shell sh = new Shell(working_dir, cmd, args_fmt, args);
             if (wait)
             {
-                sh.Start(30000);
-                sh.Process.Close();
+                try
+                {
+                    sh.Start(30000);
+                }
+                finally
+                {
+                    sh.Process.Close();
+                }
             }
             else
             {
@@ -182,8 +188,14 @@ namespace DRARITEC
         public static void ShellCmd(string working_dir, int wait, string cmd, string args_fmt, params object[] args)
         {
             Shell sh = new Shell(working_dir, cmd, args_fmt, args);
-            sh.Start(wait);
-            sh.Process.Close();
+            try
+            {
+                sh.Start(wait);
+            }
+            finally
+            {
+                sh.Process.Close();
+            }
         }
 
         private static string EscapeQuotedArgument(string value)

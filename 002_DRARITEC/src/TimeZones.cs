@@ -22,6 +22,7 @@ namespace DRARITEC
                 // The list is empty only before the first build, because one run of Initialize
                 // adds 75 entries and nothing here removes any. So this test makes the first read
                 // of Values build the table and lets every later read reuse it.
+                lock (TZDList)
                 if (TZDList.Count == 0)
                 {
                     Initialize();

@@ -480,7 +480,7 @@ namespace DRARITEC
 
             foreach (FieldInfo info in obj1.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                if (((IComparable)info.GetValue(obj1)).CompareTo(info.GetValue(obj2)) != 0)
+                if (!object.Equals(info.GetValue(obj1), info.GetValue(obj2)))
                 {
                     return false;
                 }
@@ -670,8 +670,7 @@ namespace DRARITEC
                 str = str.Replace("\\", "\\\\");
                 str = str.Replace("'", "\\'");
                 str = str.Replace("\"", "\\\"");
-                str = str.Replace("%", "\\%");
-                return str.Replace("_", "\\_");
+                return str;
             }
 
             return str;
@@ -886,7 +885,11 @@ namespace DRARITEC
             {
                 if (MultiThreadProgress != null)
                 {
-                    T[] nodes = CurrentObjects.ToArray();
+                    T[] nodes;
+                    lock (CurrentObjects)
+                    {
+                        nodes = CurrentObjects.ToArray();
+                    }
                     int percent = (TotalCount == 0) ? 100 : (Count * 100 / TotalCount);
 
                     Log.Debug("MultiThreadExecute: progress callback {0} %", percent);

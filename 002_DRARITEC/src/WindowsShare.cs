@@ -277,7 +277,9 @@ namespace DRARITEC
             // Call the api with the pointer to the block of memory
             int nRetVal = NetApi32.NetShareAdd(strServerBS, 502, s1_ptr, IntPtr.Zero);
             // Free the (extern) memory..
+            System.Runtime.InteropServices.Marshal.DestroyStructure(s1_ptr, typeof(NetApi32.SHARE_INFO_502));
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(s1_ptr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(shinfo.shi502_security_descriptor);
 
             // Nonzero codes such as NERR_DuplicateShare come back to the caller rather than being
             // thrown.

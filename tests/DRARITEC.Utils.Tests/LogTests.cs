@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using DRARITEC;
 using Xunit;
 
@@ -9,6 +11,53 @@ namespace DRARITEC.Tests
 {
 	public class LogTests
 	{
+		[Fact]
+		public void DiscardKeysFromSeveralThreadsAtOnce()
+		{
+			lts saved = Log.LogType;
+			string run = Guid.NewGuid().ToString("N");
+			int logged = 0;
+			Log.LogCallbackDelegate callback = (time, type, thread, text) => { if (text.Contains(run)) Interlocked.Increment(ref logged); };
+			Log.OnLog += callback;
+			try
+			{
+				Log.LogType = lts.Warning;
+				var threads = Enumerable.Range(0, 4).Select(n => new Thread(() => { for (int i = 0; i < 5000; i++) Log.Warning("%" + run + n + "." + i + "%x"); })).ToList();
+				threads.ForEach(t => t.Start());
+				threads.ForEach(t => t.Join());
+				for (int n = 0; n < 4; n++)
+					for (int i = 0; i < 5000; i++)
+						Log.Warning("%" + run + n + "." + i + "%x");
+				Assert.Equal(20000, logged);
+			}
+			finally
+			{
+				Log.OnLog -= callback;
+				Log.LogType = saved;
+			}
+		}
+
+		[Fact]
+		public void NestedTaskLogsOfOneThreadCloseTheFileAtTheLastStop()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), id = Guid.NewGuid().ToString();
+			Log.TaskLogFilePattern = Path.Combine(dir, "{0}.log");
+			try
+			{
+				Log.StartTaskLog(id, true);
+				Log.StartTaskLog(id);
+				Log.StopTaskLog();
+				Log.StopTaskLog();
+				Assert.DoesNotContain(id, Log.ActiveTaskLogFiles);
+				Assert.False(File.Exists(Path.Combine(dir, id + ".log")));
+			}
+			finally
+			{
+				Log.TaskLogFilePattern = null;
+				Directory.Delete(dir, true);
+			}
+		}
+
 		[Fact]
 		public void WritesEnabledLevelsToItsFileAndRolls()
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -19,9 +20,12 @@ namespace DRARITEC.Tests
 			var thread = new SafeThread(() => release.WaitOne(), "probe");
 			TextWriter out_writer = Console.Out;
 			LinuxProcess.CurrentProcess.ProcessExportFileName = export;
+			var tasks = LinuxProcess.CurrentProcess.LinuxTasks;
 			try
 			{
 				thread.LinuxStart();
+				// Sample and LinuxStart lock this dictionary, so it stays the same object.
+				Assert.Same(tasks, LinuxProcess.CurrentProcess.LinuxTasks);
 				string[] parts = File.ReadAllLines(export).Single(l => l.EndsWith(":probe")).Split(':');
 				Assert.Equal(Process.GetCurrentProcess().Id.ToString(), parts[0]);
 				Assert.Equal(thread.Thread.ManagedThreadId.ToString(), parts[2]);
@@ -41,6 +45,21 @@ namespace DRARITEC.Tests
 				release.Set();
 				thread.Join();
 				File.Delete(export);
+			}
+		}
+
+		[Fact]
+		public void TaskRunTimesReadUnderACommaDecimalCulture()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+			try
+			{
+				Assert.Contains(", ExecTime=", LinuxProcess.CurrentProcess.ToString());
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
 			}
 		}
 

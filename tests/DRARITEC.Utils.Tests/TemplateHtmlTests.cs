@@ -37,6 +37,12 @@ namespace DRARITEC.Tests
 		}
 
 		[Fact]
+		public void SqlEscapeKeepsPercentAndUnderscore()
+		{
+			Assert.Equal("50%_off \\\\ it\\'s \\\"x\\\"", Utils.MySqlEscapeString("50%_off \\ it's \"x\""));
+		}
+
+		[Fact]
 		public void HtmlToText()
 		{
 			string html = "<html><head><style>p{}</style><script>var a;</script></head><body><!-- note -->" +

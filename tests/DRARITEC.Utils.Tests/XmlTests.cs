@@ -50,6 +50,16 @@ namespace DRARITEC.Tests
 		}
 
 		[Fact]
+		public void ShallowCopyIsShallowEqual()
+		{
+			Order order = Sample(), copy = new Order();
+			Utils.ShallowCopy(copy, order);
+			Assert.True(Utils.ShallowEquality(copy, order));
+			copy.Name = null;
+			Assert.False(Utils.ShallowEquality(copy, order));
+		}
+
+		[Fact]
 		public void MapSerializesToXmlAndBack()
 		{
 			Map.RegisterType(typeof(Order));

@@ -72,7 +72,10 @@ namespace DRARITEC.MonoThreadStats
                     }
             }
 
-            LinuxTasks = tasks;
+            // The dictionary is also the lock, which the caller holds: refill it, never replace it.
+            LinuxTasks.Clear();
+            foreach (KeyValuePair<int, LinuxTask> task in tasks)
+                LinuxTasks[task.Key] = task.Value;
 
             // One line per task, as pid:tid:managedId:managedName.
             if (!string.IsNullOrEmpty(ProcessExportFileName))

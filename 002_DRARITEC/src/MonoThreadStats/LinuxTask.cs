@@ -57,7 +57,7 @@ namespace DRARITEC.MonoThreadStats
 					where line.StartsWith ("se.")
 					select new {
 				name = line.Remove (line.IndexOf (' ')),
-						value = double.Parse (line.Substring (line.LastIndexOf (' ')))
+						value = double.Parse (line.Substring (line.LastIndexOf (' ')), System.Globalization.CultureInfo.InvariantCulture)
 					}).ToDictionary (a => a.name, a => a.value);	
 			}
 		}
