@@ -29,7 +29,13 @@ namespace DRARITEC.WebService
 
             while (true)
             {
-                var ch = (char) BaseStream.ReadByte();
+                var read = BaseStream.ReadByte();
+                if (read == -1)
+                {
+                    throw new EndOfStreamException("No more data available (connection closed)");
+                }
+
+                var ch = (char) read;
 
                 if (ch == '\r')
                 {

@@ -99,7 +99,7 @@ namespace DRARITEC.WebService
 			string response_header = ReadLine(stream);
 			if (response_header == null) throw new ExceptionFmt("No response header");
 
-			string[] response_header_parts = response_header.Split(' ');
+			string[] response_header_parts = response_header.Split(new char[] { ' ' }, 3);
 			if (response_header_parts.Length != 3) throw new ExceptionFmt("Wrong response header");
 
 			ret.HttpVersion = response_header_parts[0];

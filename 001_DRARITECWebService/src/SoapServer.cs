@@ -21,7 +21,7 @@ namespace DRARITEC.WebService {
     	[ThreadStatic]
     	static WebClientData client_data = null;
     	
-        static Dictionary<string, XmlSerializer> type_mapping_serializer_cache = new Dictionary<string, XmlSerializer>();
+        static System.Collections.Concurrent.ConcurrentDictionary<string, XmlSerializer> type_mapping_serializer_cache = new System.Collections.Concurrent.ConcurrentDictionary<string, XmlSerializer>();
         
         private Hashtable SOAPObjects = new Hashtable();
         private Hashtable WSDLObjects = new Hashtable();
@@ -302,7 +302,7 @@ namespace DRARITEC.WebService {
             }
             catch (Exception ex)
             {
-                result = string.Format("<p>Error: {0}</p>", Log.GetExceptionMessage(ex));
+                result = string.Format("<p>Error: {0}</p>", System.Net.WebUtility.HtmlEncode(Log.GetExceptionMessage(ex)));
             }
             
             response.AddHeader("Content-Type: text/html; charset=utf-8");
@@ -312,6 +312,12 @@ namespace DRARITEC.WebService {
                 parameters["method"],
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance
             );
+
+            if (method == null)
+            {
+                response.Write("{0}</HTML>", result);
+                return;
+            }
 
             if (!method.IsDefined(typeof(System.Web.Services.WebMethodAttribute), true))
             {

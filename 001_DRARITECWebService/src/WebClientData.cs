@@ -31,16 +31,22 @@ namespace DRARITEC.WebService
                 if (content == null && Headers.ContainsKey("CONTENT-LENGTH"))
                 {
                     var len = int.Parse(Headers["CONTENT-LENGTH"]);
-                    var data = new byte[len];
+                    var data = new byte[Math.Min(len, 65536)];
                     var pos = 0;
 
                     while (len > 0)
                     {
-                        var bytes_read = RequestStream.BaseStream.Read(data, pos, len);
+                        if (pos == data.Length)
+                        {
+                            // the buffer grows with the data received, not with the length announced
+                            Array.Resize(ref data, pos + Math.Min(len, pos));
+                        }
+
+                        var bytes_read = RequestStream.BaseStream.Read(data, pos, data.Length - pos);
                         if (bytes_read == 0)
                         {
                             throw new Exception(String.Format("Incomplete content data (total read = {0}, expected = {1})",
-                                pos, data.Length));
+                                pos, pos + len));
                         }
 
                         pos += bytes_read;

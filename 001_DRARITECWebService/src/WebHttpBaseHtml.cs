@@ -163,7 +163,7 @@ namespace DRARITEC.WebService
         	"System.Xml.dll", 
         	"System.Xml.Serialization.dll", 
         	"System.Reactive.dll", 
-        	"System.Windows",
+        	"System.Windows.dll",
         	"System.Windows.Controls.dll"
         };
 
@@ -195,8 +195,12 @@ namespace DRARITEC.WebService
         void AddReferencedAssemblies(string assembly_filepath, List<string> available_references)
         {
             System.Reflection.AssemblyName[] refs = AssemblyInspector.GetReferencedAssemblies(assembly_filepath);
-            ReferencedAssemblies = Array.ConvertAll<System.Reflection.AssemblyName, string>(refs, an => an.Name + ".dll");
-            foreach (string ref_asm in ReferencedAssemblies)
+            string[] referenced = Array.ConvertAll<System.Reflection.AssemblyName, string>(refs, an => an.Name + ".dll");
+            if (ReferencedAssemblies == null)
+            {
+                ReferencedAssemblies = referenced;
+            }
+            foreach (string ref_asm in referenced)
             {
                 if (!available_references.Contains(ref_asm) &&
                     File.Exists(Path.Combine(FilesPath, ref_asm)))

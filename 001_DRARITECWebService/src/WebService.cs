@@ -380,6 +380,7 @@ namespace DRARITEC.WebService
                             var read = proxy_stream.Read(buff, 0, buff.Length);
                             request_stream.Write(buff, 0, read);
                             Console.Write(Encoding.ASCII.GetChars(buff, 0, read));
+                            timeout = DateTime.Now.AddSeconds(3);
                         }
                     }
                 }
@@ -515,13 +516,13 @@ namespace DRARITEC.WebService
                 AddLog("Request for crossdomain");
                 response.HttpCode = 200;
                 response.AddHeader("Content-Type: text/x-cross-domain-policy");
-                response.AddHeader("X-Permitted-Cross-Domain-Policies: all");
+                response.AddHeader("X-Permitted-Cross-Domain-Policies: master-only");
                 response.WriteLine("<?xml version=\"1.0\"?>");
                 response.WriteLine("<!DOCTYPE cross-domain-policy SYSTEM \"http://www.macromedia.com/xml/dtds/cross-domain-policy.dtd\">");
                 response.WriteLine("<cross-domain-policy>");
-                response.WriteLine("<site-control permitted-cross-domain-policies=\"all\"/>");
-                response.WriteLine("<allow-access-from domain=\"*\" to-ports=\"*\" secure=\"false\"/>");
-                response.WriteLine("<allow-http-request-headers-from domain=\"*\" headers=\"SOAPAction\"/>");
+                response.WriteLine("<site-control permitted-cross-domain-policies=\"master-only\"/>");
+                response.WriteLine("<allow-access-from domain=\"127.0.0.1\" to-ports=\"*\" secure=\"false\"/>");
+                response.WriteLine("<allow-http-request-headers-from domain=\"127.0.0.1\" headers=\"SOAPAction\"/>");
                 response.WriteLine("</cross-domain-policy>");
             }
             else if (client_data.Path == "/clientaccesspolicy.xml")
@@ -534,7 +535,7 @@ namespace DRARITEC.WebService
                 response.WriteLine("<cross-domain-access>");
                 response.WriteLine("<policy>");
                 response.WriteLine("<allow-from http-request-headers=\"*\">");
-                response.WriteLine("<domain uri=\"*\"/>");
+                response.WriteLine("<domain uri=\"http://127.0.0.1\"/>");
                 response.WriteLine("</allow-from>");
                 response.WriteLine("<grant-to>");
                 response.WriteLine("<resource path=\"/\" include-subpaths=\"true\"/>");

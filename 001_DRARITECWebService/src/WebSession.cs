@@ -74,9 +74,12 @@ namespace DRARITEC.WebService
 		public string GetInfos()
 		{
 			string r = session_id.ToString() + ", ";
-			foreach (string s in Parameters.Keys)
+			lock (this)
 			{
-				r += s + "=" + Parameters[s].ToString();
+				foreach (string s in Parameters.Keys)
+				{
+					r += s + "=" + Parameters[s].ToString();
+				}
 			}
 			return r;
 		}

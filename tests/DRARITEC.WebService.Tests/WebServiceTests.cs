@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Services;
 using DRARITEC.WebService;
 using Xunit;
@@ -17,6 +19,7 @@ namespace DRARITEC.WebService.Tests
 	{
 		[WebMethod] public int Add(int a, int b) { return a + b; }
 		[WebMethod] public string Secret() { throw new AuthenticationException("no access"); }
+		[WebMethod] public int Parse(string text) { throw new FormatException("not a number: " + text); }
 		public int Hidden() { return 1; }
 	}
 
@@ -72,6 +75,44 @@ namespace DRARITEC.WebService.Tests
 			Assert.EndsWith("rel=users/42", Send("GET", "/api/users/42"));
 			Assert.Equal(404, Status(Send("GET", "/nothing")));
 			Assert.Throws<ExceptionFmt>(() => service.RegisterService("/hello", (p, r) => { }));
+			Assert.DoesNotContain("domain=\"*\"", Send("GET", "/crossdomain.xml"));
+			Assert.DoesNotContain("uri=\"*\"", Send("GET", "/clientaccesspolicy.xml"));
+		}
+
+		[Fact]
+		public void ProxyRelaysASlowBackendWhole()
+		{
+			var backend = new TcpListener(IPAddress.Loopback, 0);
+			backend.Start();
+			service.RegisterProxy("/box/", "127.0.0.1:" + ((IPEndPoint)backend.LocalEndpoint).Port);
+			new Thread(() =>
+			{
+				using (var peer = backend.AcceptTcpClient())
+				using (var stream = peer.GetStream())
+					foreach (var part in new[] { "HTTP/1.1 404 Not Found\r\n\r\nfirst", " second", " third" })
+					{
+						stream.Write(Encoding.ASCII.GetBytes(part), 0, part.Length);
+						Thread.Sleep(2000);
+					}
+				backend.Stop();
+			}).Start();
+
+			using (var tcp = new TcpClient("127.0.0.1", port))
+			using (var stream = tcp.GetStream())
+			{
+				var request = Encoding.ASCII.GetBytes("GET /box/page HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+				stream.Write(request, 0, request.Length);
+				var info = HttpUtilities.ParseHttpResponseInfo(stream);
+				Assert.Equal("Not Found", info.Reason);
+				Assert.Equal("first second third", new StreamReader(stream).ReadToEnd());
+			}
+		}
+
+		[Fact]
+		public void RequestLineEndsWithTheStream()
+		{
+			var read = Task.Run(() => new HttpRequestStream(new BufferedStream(new MemoryStream(Encoding.ASCII.GetBytes("no line feed")))).ReadLine());
+			Assert.Throws<AggregateException>(() => read.Wait(2000));
 		}
 
 		[Fact]
@@ -109,6 +150,7 @@ namespace DRARITEC.WebService.Tests
 			Assert.Equal(403, Status(denied));
 			Assert.Contains("\"Message\":\"no access\"", denied);
 			Assert.Equal(500, Status(Send("GET", "/calc?json&method=Hidden")));
+			Assert.Contains("not a number: 1&lt;2", Send("GET", "/calc?html_method&method=Parse&text=1%3C2"));
 
 			string envelope = "<?xml version=\"1.0\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>{0}</soap:Body></soap:Envelope>";
 			var sum = Send("POST", "/calc", "Content-Type: text/xml; charset=utf-8\r\n",
