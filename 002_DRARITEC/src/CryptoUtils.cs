@@ -121,14 +121,16 @@ namespace DRARITEC
 
             stream_to_crypt.Position = 0;
 
-            string id_text = "FF.2B.1A.12.34.A3.E1.F0.9A.1C.D4.18.DE.0D.1F.AA";
-
             try
             {
                 byte[] CryptKey = HexEncoding.GetBytes(ConvertToUnsecureString(master_key));
-                byte[] CryptIV = HexEncoding.GetBytes(id_text);
+                // A fresh IV for each encryption, written ahead of the encrypted content
+                byte[] CryptIV = new byte[16];
+                using (RandomNumberGenerator randomizer = RandomNumberGenerator.Create())
+                    randomizer.GetBytes(CryptIV);
 
                 MemoryStream encrypted = new MemoryStream();
+                encrypted.Write(CryptIV, 0, CryptIV.Length);
                 SymetricEncryption(stream_to_crypt, CryptKey, CryptIV, encrypted);
                 return encrypted;
             }
@@ -189,12 +191,11 @@ namespace DRARITEC
             if (crypted_stream.CanSeek)
                 crypted_stream.Position = 0;
 
-            string id_text = "FF.2B.1A.12.34.A3.E1.F0.9A.1C.D4.18.DE.0D.1F.AA";
-
             try
             {                
                 byte[] CryptKey = HexEncoding.GetBytes(ConvertToUnsecureString(master_key));
-                byte[] CryptIV = HexEncoding.GetBytes(id_text);
+                // The IV written by SymetricEncryption ahead of the encrypted content
+                byte[] CryptIV = new BinaryReader(crypted_stream).ReadBytes(16);
 
                 return SymetricDecryption(crypted_stream, CryptKey, CryptIV);                
             }
@@ -310,7 +311,9 @@ namespace DRARITEC
                         {
                             using (CryptoStream cryptoStream = new CryptoStream(memStream, decryptor, CryptoStreamMode.Read))
                             {
-                                decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                int n;
+                                while ((n = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                    decryptedByteCount += n;
                                 memStream.Close();
                                 cryptoStream.Close();                                
                             }

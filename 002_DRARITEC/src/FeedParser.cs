@@ -11,6 +11,7 @@ namespace DRARITEC {
       XmlTextReader xml_reader = new XmlTextReader(url);
       xml_reader.Namespaces = false; // ignore namespace
       xml_reader.XmlResolver = null;
+      xml_reader.DtdProcessing = DtdProcessing.Ignore; // no entity expansion
       XmlSerializer xml_serializer = new XmlSerializer(typeof(T));
       return (T)xml_serializer.Deserialize(xml_reader);
     }
@@ -48,6 +49,7 @@ namespace DRARITEC {
         using (XmlTextReader xml_reader = new XmlTextReader(url)) {
             xml_reader.Namespaces = false; // ignore namespace
             xml_reader.XmlResolver = null;
+            xml_reader.DtdProcessing = DtdProcessing.Ignore; // no entity expansion
             XmlSerializer rss_format = new XmlSerializer(typeof(DRARITEC.Feeds.Rss.Rss));
             if (rss_format.CanDeserialize(xml_reader))
                 return true;

@@ -21,10 +21,10 @@ namespace DRARITEC
         if (c == '<') 
         {
           string str = html_text.Substring(i + 1).Trim();
-          string str1 = str.Substring(0, 2).Trim();
-          string str2 = str.Substring(0, 3).Trim();
+          string str1 = str.Substring(0, Math.Min(2, str.Length)).Trim();
+          string str2 = str.Substring(0, Math.Min(3, str.Length)).Trim();
 
-          if (str[0] == 'p')
+          if (str.Length > 0 && str[0] == 'p')
             write_property_prefix = string.Empty;
 
           if (str1.EndsWith(">"))

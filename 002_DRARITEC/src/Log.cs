@@ -519,11 +519,14 @@ namespace DRARITEC
                if (time_stamp == DateTime.MinValue)
                {
                   // A MinValue timestamp means "use the same time and type as this thread's last
-                  // queued item". If this thread has no earlier item in the queue, no time or type
-                  // can be borrowed.
+                  // queued item". If this thread has no earlier item in the queue, the item keeps its
+                  // own.
                   LogItem last_item = remote_log_items.FindLast(li => li.ManagedThreadId == managed_thread_id);
-                  time_stamp = last_item.TimeStamp;
-                  log_type = last_item.LogType;
+                  if (last_item != null)
+                  {
+                     time_stamp = last_item.TimeStamp;
+                     log_type = last_item.LogType;
+                  }
                }
                remote_log_items.Add(new LogItem(time_stamp, log_type, managed_thread_id, text));
                // When the queue exceeds the maximum, the oldest tenth is dropped. With 10000, that

@@ -131,17 +131,24 @@ namespace DRARITEC
                 if (result_file.Length > LogRollSize)
                 {
                     Writer = null; // Stop logging
-                    // File too big, discard oldest file(s)                   
-                    if (File.Exists(log_file_name + ".5"))
-                        File.Delete(log_file_name + ".5");
-                    for (int i = 4; i >= 1; i--)
+                    try
                     {
-                        string file = log_file_name + "." + i;
-                        if(File.Exists(file))
-                            File.Move(file, log_file_name + "." + (i + 1));
+                        // File too big, discard oldest file(s)                   
+                        if (File.Exists(log_file_name + ".5"))
+                            File.Delete(log_file_name + ".5");
+                        for (int i = 4; i >= 1; i--)
+                        {
+                            string file = log_file_name + "." + i;
+                            if(File.Exists(file))
+                                File.Move(file, log_file_name + "." + (i + 1));
+                        }
+                        File.Move(log_file_name, log_file_name + ".1");
                     }
-                    File.Move(log_file_name, log_file_name + ".1");
-                    Writer = new StreamWriter(log_file_name, true);
+                    finally
+                    {
+                        // Logging goes on, in the current file if it could not be moved
+                        Writer = new StreamWriter(log_file_name, true);
+                    }
                 }
             }
         }

@@ -52,17 +52,24 @@ namespace DRARITEC
         if (new FileInfo(log_file_name).Length > LogConfig.LogRollSize * 1000)
         {
           this.Writer = null;
-          if (cur_max_logindex == FileLimit)
-            File.Delete(GetLogName(cur_max_logindex--));
-          if (DateTime.Now > NextDeleteCheck)
-            DeleteOldFiles();
-          for (int index = cur_max_logindex++; index >=0 ; index--)
-            {
-              string log_name = GetLogName(index);
-              if (File.Exists(log_name))
-                File.Move(log_name, GetLogName(index + 1));
-            }
-          this.Writer = new StreamWriter(this.log_file_name, true);
+          try
+          {
+            if (cur_max_logindex == FileLimit)
+              File.Delete(GetLogName(cur_max_logindex--));
+            if (DateTime.Now > NextDeleteCheck)
+              DeleteOldFiles();
+            for (int index = cur_max_logindex++; index >=0 ; index--)
+              {
+                string log_name = GetLogName(index);
+                if (File.Exists(log_name))
+                  File.Move(log_name, GetLogName(index + 1));
+              }
+          }
+          finally
+          {
+            // Logging goes on, in the current file if it could not be moved
+            this.Writer = new StreamWriter(this.log_file_name, true);
+          }
         }
       }
     }

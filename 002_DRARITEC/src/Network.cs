@@ -117,8 +117,9 @@ namespace DRARITEC
     {
       public bool CheckValidationResult(ServicePoint sp, System.Security.Cryptography.X509Certificates.X509Certificate certificate, WebRequest request, int error)
       {
-        Log.Warning("Accepting SSL certificate for {0}", request.RequestUri);
-        return true;
+        if (error != 0)
+          Log.Warning("Refusing SSL certificate for {0}", request.RequestUri);
+        return error == 0;
       }
     }
 
@@ -129,9 +130,9 @@ namespace DRARITEC
         try
         {
           ServicePointManager.Expect100Continue = true;
-          ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+          ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
           ServicePointManager.ServerCertificateValidationCallback = 
-            (sender, certificate, chain, sslPolicyErrors) => true;
+            (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
         catch
         {

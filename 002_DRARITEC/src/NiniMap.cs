@@ -35,9 +35,9 @@ namespace DRARITEC
             {
                 source = new IniConfigSource(file_name);
             }
-            catch
+            catch (FileNotFoundException)
             {
-                // Corrupted file or no file at all
+                // No file at all
                 source = new IniConfigSource();
                 source.Save(file_name);
             }

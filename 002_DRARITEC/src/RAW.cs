@@ -91,9 +91,8 @@ namespace DRARITEC
                 // bytes (32 bits) and a null array element gives 1 byte.
                 case MapType.null_terminated_string:
                     Object val2 = fa.GetValue(o);
-                    // A null value returns 1 here, which counts as one bit, not one byte as the
-                    // other null-terminated string cases do.
-                    if (val2 == null) return 1;
+                    // A null value takes the terminator byte alone.
+                    if (val2 == null) return 8;
                     int size2 = 0;
                     if (val2.GetType().IsArray)
                     {
@@ -261,17 +260,22 @@ namespace DRARITEC
                     }
 
                     object val = fa.GetValue(o);
-                    // A null value in a value-type member is written as 0.
+                    // A null value in a value-type member is written as 0, a null string as an
+                    // empty one.
                     if (val == null && fa.FieldType.IsValueType)
                     {
                         val = 0;
+                    }
+                    else if (val == null && fa.FieldType == typeof(string))
+                    {
+                        val = "";
                     }
 
                     int start_raw_pos = raw_pos;
                     // Push array values into an array
                     int array_size = map_attr.GetArraySize(o);
                     Array val_array;
-                    if (val.GetType().IsArray)
+                    if (val != null && val.GetType().IsArray)
                     {
                         val_array = (Array)val;
                         int count = val_array.Length;
@@ -419,8 +423,8 @@ namespace DRARITEC
                                 FloatToRaw((float)Convert.ToDouble(sval), ref raw, ref raw_pos);
                                 break;
                             case MapType.structure:
-                                // A null nested object writes nothing, leaving its bytes zero
-                                // while the position stays put.
+                                // A null nested object writes nothing, leaving the bytes of its
+                                // default size zero.
                                 if (sval != null) // we do not treat null (e.g. empty packet fields) as errors
                                 {
                                     if (!sval.GetType().IsClass)
@@ -430,6 +434,10 @@ namespace DRARITEC
                                     byte[] buf = ObjectToRaw(sval);
                                     Array.Copy(buf, 0, raw, raw_pos, buf.Length);
                                     raw_pos += buf.Length;
+                                }
+                                else
+                                {
+                                    raw_pos += RawSize(fa.FieldType, null);
                                 }
                                 break;
                             case MapType.null_terminated_string:

@@ -11,7 +11,7 @@ namespace DRARITEC
 	public struct SHFILEINFO
 	{
 		public IntPtr hIcon;
-		public IntPtr iIcon;
+		public int iIcon;
 		public uint dwAttributes;
 		/// <summary>
 		/// The fixed sizes 260 and 80 must match the native buffers, or the marshaled layout

@@ -572,7 +572,7 @@ namespace DRARITEC {
             try {
                 // Listen on Port
                 ConsolePort = (ConsoleConfig.Port>0)? ConsoleConfig.Port : ConsolePort;
-                TcpListener tcp_listener = new TcpListener(IPAddress.Any, ConsolePort);
+                TcpListener tcp_listener = new TcpListener(IPAddress.Loopback, ConsolePort);
                 tcp_listener.Start();
                 Log.Warning("Console enabled on port {0}", ConsolePort);
 

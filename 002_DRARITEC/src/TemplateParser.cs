@@ -71,11 +71,12 @@ namespace DRARITEC
             target = template;
 
             foreach(string current_key in template_tags.Keys) {
-                target = target.Replace(String.Format("{0}{1}{2}",
-                      tagprefix,
-                      current_key,
-                      tagsuffix),
-                      template_tags[current_key].ToString());
+                if(template_tags[current_key] != null)
+                    target = target.Replace(String.Format("{0}{1}{2}",
+                          tagprefix,
+                          current_key,
+                          tagsuffix),
+                          template_tags[current_key].ToString());
             }
 
             Save(Filename);

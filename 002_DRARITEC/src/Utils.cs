@@ -643,19 +643,19 @@ namespace DRARITEC
                 {
                     return (E)(object)v;
                 }
-                if ((mode == EnumForValueMode.JustBelow && m < 0) && ((value == null) || (match(cmp, value) > 0)))
+                if ((mode == EnumForValueMode.JustBelow && m < 0) && ((result == null) || (match(cmp, value) > 0)))
                 {
                     value = cmp;
                     result = v;
                 }
-                else if ((mode == EnumForValueMode.JustAbove && m > 0) && ((value == null) || (match(cmp, value) < 0)))
+                else if ((mode == EnumForValueMode.JustAbove && m > 0) && ((result == null) || (match(cmp, value) < 0)))
                 {
                     value = cmp;
                     result = v;
                 }
             }
 
-            if (mode != EnumForValueMode.ExactMatch)
+            if (mode != EnumForValueMode.ExactMatch && result != null)
             {
                 return (E)(object)result;
             }
@@ -807,7 +807,7 @@ namespace DRARITEC
             root_path = Path.GetFullPath(root_path);
             path = Path.GetFullPath(path);
 
-            return path.StartsWith(root_path);
+            return path == root_path || path.StartsWith(root_path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
         }
 
         static int multi_thread_max_threads = 10;

@@ -42,7 +42,8 @@ namespace DRARITEC
         }
 
         /// <summary>
-        /// Reading resolves type names through AssemblyContractResolver, limited to T's assembly.
+        /// Reading resolves type names through AssemblyContractResolver, limited to T's assembly and the
+        /// serializer's own known types (primitives).
         /// </summary>
         public static T LoadFromStream<T>(Stream stream)
         {
@@ -74,9 +75,10 @@ namespace DRARITEC
         public override Type ResolveName(string typeName, string typeNamespace, Type declaredType, DataContractResolver knownTypeResolver)
         {
             // A written type name carries its CLR namespace under the default contract namespace
-            // prefix, which is taken off to build the full name; a null result means the type is
-            // not resolved.
-            return this.assembly.GetType(typeNamespace.Replace("http://schemas.datacontract.org/2004/07/", "") + "." + typeName);
+            // prefix, which is taken off to build the full name; a name not found in the assembly,
+            // such as a primitive's, goes to the default resolver.
+            return this.assembly.GetType(typeNamespace.Replace("http://schemas.datacontract.org/2004/07/", "") + "." + typeName)
+                ?? knownTypeResolver.ResolveName(typeName, typeNamespace, declaredType, null);
         }
     }    
 }

@@ -95,10 +95,12 @@ namespace DRARITEC
           o = System.Xml.XmlConvert.ToString((bool)o);
         else if (type == typeof(DateTime))
           o = ((DateTime)o).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
+        else if (type == typeof(char))
+          o = (int)(char)o;
         result.InnerText = (format != null) ? String.Format(format, o) : o.ToString();
         return result;
       }
-      if (type == typeof(Type))
+      if (o is Type)
       {
         result.InnerText = (o as Type).AssemblyQualifiedName;
         return result;
@@ -182,6 +184,8 @@ namespace DRARITEC
         return (char)int.Parse(node.InnerText);
       if (IsXmlInLine(type))
         return DRARITEC.Utils.ChangeType(node.InnerText, type);
+      if (type == typeof(Type))
+        return Type.GetType(node.InnerText, true);
       object o;
       try
       {
@@ -241,7 +245,7 @@ namespace DRARITEC
 
     public object DeserializeFromXmlDocument(XmlDocument xml_doc)
     {
-      return Deserialize(xml_doc.ChildNodes[1], null);
+      return Deserialize(xml_doc.DocumentElement, null);
     }
 
     public string Serialize(object o)

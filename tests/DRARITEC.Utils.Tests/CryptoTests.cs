@@ -26,7 +26,10 @@ namespace DRARITEC.Tests
 			SecureString key = Key("00.11.22.33.44.55.66.77.88.99.AA.BB.CC.DD.EE.FF.00.11.22.33.44.55.66.77.88.99.AA.BB.CC.DD.EE.FF");
 			byte[] sealed_bytes = CryptoUtils.SymetricEncryption(text, key);
 			Assert.Equal(text, CryptoUtils.SymetricDecryption(sealed_bytes, key));
-			Assert.Throws<ExceptionFmt>(() => CryptoUtils.SymetricDecryption(sealed_bytes, Key("01.02.03.04.05.06.07.08.09.0A.0B.0C.0D.0E.0F.10")));
+			Assert.NotEqual(sealed_bytes, CryptoUtils.SymetricEncryption(text, key));
+			byte[] stored = Convert.FromBase64String("r8m/ZyIFSsKgo3g44drARUJzBLUiBLkU8xe9CoJinKw=");
+			Assert.Equal("sealed", CryptoUtils.SymetricDecryption(stored, key));
+			Assert.Throws<ExceptionFmt>(() => CryptoUtils.SymetricDecryption(stored, Key("01.02.03.04.05.06.07.08.09.0A.0B.0C.0D.0E.0F.10")));
 			Assert.Throws<Exception>(() => CryptoUtils.SymetricEncryption("x", null));
 		}
 

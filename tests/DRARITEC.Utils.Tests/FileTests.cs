@@ -45,6 +45,8 @@ namespace DRARITEC.Tests
 			manager.EndUpdate();
 			Assert.Equal(1, updates);
 			Assert.Equal("1", File.ReadAllText(Path.Combine(dir, "sub", "one.txt")));
+			Assert.True(Utils.IsSubDirectory(Path.Combine(dir, "sub"), dir));
+			Assert.False(Utils.IsSubDirectory(dir + "-other", dir));
 			Assert.False(manager.UpdateFile("two.txt", "2"));
 			Assert.Equal(1, updates);
 			Assert.Throws<Exception>(() => manager.EndUpdate());

@@ -95,6 +95,9 @@ namespace DRARITEC.Tests
 				{
 					Log.LogType = lts.Warning;
 					Log.InitializeRemoteLog(http.Url + "log", 1, 0, 100);
+					Log.TimeStamp = false;
+					Log.Warning("first entry without a time stamp");
+					Log.TimeStamp = true;
 					Log.Warning("to remote, again");
 					Assert.True(received.WaitOne(10000));
 					Log.StopRemoteLog();
@@ -102,6 +105,7 @@ namespace DRARITEC.Tests
 				}
 				finally
 				{
+					Log.TimeStamp = true;
 					Log.StopRemoteLog();
 					Log.LogType = saved;
 				}

@@ -31,12 +31,23 @@ namespace DRARITEC.Tests
 				((IDisposable)log_file).Dispose();
 				Assert.True(File.Exists(file + ".1"));
 				Assert.True(new FileInfo(file).Length < new FileInfo(file + ".1").Length);
+
+				// A rotated name that cannot be replaced stops the roll, not the logging.
+				File.Delete(file + ".1");
+				Directory.CreateDirectory(file + ".1");
+				log_file = new LogFile(file) { LogRollSize = 100 };
+				for (int i = 0; i <= 201; i++)
+					log_file.Write("again " + i);
+				((IDisposable)log_file).Dispose();
+				Assert.Contains("again 201", File.ReadAllText(file));
 			}
 			finally
 			{
 				Log.LogFile = null;
 				Log.LogType = saved;
 				File.Delete(file);
+				if (Directory.Exists(file + ".1"))
+					Directory.Delete(file + ".1");
 				File.Delete(file + ".1");
 			}
 		}

@@ -35,6 +35,10 @@ namespace DRARITEC.Tests
 				Assert.Equal(42, SampleConfig.PortNumber);
 				Assert.Equal("changed", SampleConfig.Name);
 				Assert.Equal(lt.Error, SampleConfig.Level);
+
+				File.WriteAllText(file, "[Sample]\nPort = 1\njunk\n");
+				Assert.ThrowsAny<Exception>(() => NiniMap.ConfigureParameter(file, "Sample", "Port", "2"));
+				Assert.Equal("[Sample]\nPort = 1\njunk\n", File.ReadAllText(file));
 			}
 			finally
 			{

@@ -7,6 +7,7 @@ using Xunit;
 namespace DRARITEC.Tests
 {
 	public enum Kind { None, Data, Ack }
+	public enum Speed { [Value(10)] Slow, [Value(100)] Fast }
 
 	public class Inner
 	{
@@ -57,6 +58,7 @@ namespace DRARITEC.Tests
 			Assert.Equal(new object[] { 0x1234, 0x1234, -2, 0x010203, -2, 5, 3, "AB", 21.0, 1.5f, 7, "hi" },
 				new object[] { (int)back.Le, (int)back.Be, (int)back.Signed, back.U24, back.S32, back.High, back.Low, back.Code, back.Half, back.F, back.In.A, back.Text });
 			Assert.Equal(new byte[] { 8, 9 }, back.In.B);
+			Assert.Equal("z", RawMap<Frame>.Create(Raw.ObjectToRaw(new Frame { Text = "z" })).Text);
 		}
 
 		[Fact]
@@ -73,6 +75,7 @@ namespace DRARITEC.Tests
 			Assert.Contains("too short", Assert.Throws<ExceptionFmt>(() => Raw.RawToObject(r, new byte[] { 5, 6 }, true)).Message);
 			Assert.Contains("does not match", Assert.Throws<ExceptionFmt>(() => Raw.RawToObject(r, new byte[] { 5, 6, 7, 8, 9 }, true)).Message);
 			Assert.Throws<ExceptionFmt>(() => Raw.ObjectToRaw(new Frame { Code = "TOOLONG", In = new Inner { B = new byte[2] }, Text = "" }));
+			Assert.Equal(Speed.Fast, Utils.GetEnumForValue<Speed, int>(50, (a, b) => a - b, Utils.EnumForValueMode.JustAbove));
 		}
 
 		[Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
+using System.Threading;
 using DRARITEC;
 using Xunit;
 
@@ -15,6 +17,13 @@ namespace DRARITEC.Tests
 			Terminate.WaitOne();
 		}
 		protected override void Finalization() { Finalized = true; }
+
+		public static void EndNetworkConsole()
+		{
+			NetworkConsoleThread.Join();
+			NetworkConsoleThread = null;
+			ConsolePort = 0;
+		}
 	}
 
 	// Created once only: each instance registers its own "hello" command.
@@ -78,6 +87,34 @@ namespace DRARITEC.Tests
 				Assert.Contains("Log flushed by console key", log);
 				Assert.DoesNotContain("new log level = Debug", log);
 				Assert.Contains("User aborted application by typing 'exit'", log);
+			});
+		}
+
+		[Fact]
+		public void NetworkConsoleTakesLocalConnectionsOnly()
+		{
+			WithServerState(dir =>
+			{
+				var listening = new ManualResetEvent(false);
+				Log.LogCallbackDelegate seen = (time, type, thread, text) => { if (text.Contains("Console enabled")) listening.Set(); };
+				Log.OnLog += seen;
+				Console.SetIn(new StringReader(""));
+				Server.ConsolePort = LocalHttp.FreePort();
+				Server.InitConsole();
+				var run = new Thread(() => Server.Run(new PlainServer()));
+				run.Start();
+				try
+				{
+					Assert.True(listening.WaitOne(5000));
+					Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", Server.ConsolePort));
+				}
+				finally
+				{
+					Log.OnLog -= seen;
+					Server.GlobalTerminate.Set();
+					run.Join();
+					PlainServer.EndNetworkConsole();
+				}
 			});
 		}
 

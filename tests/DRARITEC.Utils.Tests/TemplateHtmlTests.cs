@@ -18,6 +18,7 @@ namespace DRARITEC.Tests
 				parser.FindTagsInTemplateFile(template);
 				Assert.Equal(2, parser.TemplateTags.Count);
 				parser.SetValue("name", "Bob");
+				Assert.Equal("Hello Bob, Bob! Today is [day].", parser.Create(target));
 				parser.SetValue("day", "Monday");
 				parser.SetValue("unknown", "x");
 				Assert.Equal("Hello Bob, Bob! Today is Monday.", parser.Create(target));
@@ -44,6 +45,7 @@ namespace DRARITEC.Tests
 			Assert.Equal("Hi & bye\nnext<p>para</p>\n\nend \n", HTML.ConvertToText(html));
 			Assert.Equal("", HTML.ConvertToText(null));
 			Assert.Equal("a\nb", HTML.StripTags("<div>a<br>b</div>"));
+			Assert.Equal("a", HTML.StripTags("a<b>"));
 		}
 	}
 }

@@ -129,5 +129,22 @@ namespace DRARITEC.Tests
 			}
 			finally { raw.Stop(); }
 		}
+
+		[Fact]
+		public void SslSetupOffersTlsAndRefusesBadCertificates()
+		{
+			SecurityProtocolType protocols = ServicePointManager.SecurityProtocol;
+			try
+			{
+				Network.DisableSSLCertificateCheck();
+				Assert.NotEqual((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Tls12);
+				Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
+			}
+			finally
+			{
+				ServicePointManager.SecurityProtocol = protocols;
+				ServicePointManager.ServerCertificateValidationCallback = null;
+			}
+		}
 	}
 }

@@ -18,6 +18,7 @@ namespace DRARITEC.Tests
 		[DataMember] public int[] Lines;
 		[DataMember] public Address Ship;
 		[DataMember] public List<string> Notes = new List<string>();
+		[DataMember] public object Tag;
 	}
 
 	[Serializable, DataContract]
@@ -57,6 +58,9 @@ namespace DRARITEC.Tests
 			string xml = map.Serialize(Sample());
 			Assert.Contains("<Order Id=\"7\" Paid=\"true\" Kind=\"Data\">", xml);
 			AssertSample((Order)map.Deserialize(xml));
+			AssertSample((Order)map.Deserialize(xml.Substring(xml.IndexOf("?>") + 2)));
+			Assert.Equal('A', map.Deserialize(map.SerializeToXmlDocument('A').DocumentElement, typeof(char)));
+			Assert.Equal(typeof(Order), map.Deserialize(map.SerializeToXmlDocument(typeof(Order)).DocumentElement, typeof(Type)));
 
 			var doc = new XmlDocument();
 			doc.LoadXml("<p><Ship City=\"x\"><City>Nice</City></Ship></p>");
@@ -71,8 +75,11 @@ namespace DRARITEC.Tests
 			string file = Path.GetTempFileName();
 			try
 			{
-				XmlDataContract.SaveToFile(Sample(), file);
+				Order tagged = Sample();
+				tagged.Tag = 5;
+				XmlDataContract.SaveToFile(tagged, file);
 				AssertSample(XmlDataContract.LoadFromFile<Order>(file));
+				Assert.Equal(5, XmlDataContract.LoadFromFile<Order>(file).Tag);
 
 				// A member holding a derived type is written with its type name (i:type).
 				File.WriteAllText(file, "<Order xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://schemas.datacontract.org/2004/07/DRARITEC.Tests\">" +
