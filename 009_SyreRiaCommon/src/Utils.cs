@@ -90,7 +90,7 @@ namespace SyreRia.Common
                 while((e = s.GetNextEntry()) != null)
                 {
                     // An entry whose path leads outside the extraction folder is skipped
-                    if(!Path.GetFullPath(Path.Combine(extract_path, e.ToString())).StartsWith(Path.GetFullPath(extract_path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                    if(!DRARITEC.Utils.IsSubDirectory(Path.Combine(extract_path, e.ToString()), extract_path))
                     {
                         continue;
                     }
