@@ -670,7 +670,6 @@ namespace DRARITEC
                 str = str.Replace("\\", "\\\\");
                 str = str.Replace("'", "\\'");
                 str = str.Replace("\"", "\\\"");
-                return str;
             }
 
             return str;
