@@ -35,6 +35,7 @@ namespace SyreRia.Service.Common
         private List<User> Users = new List<User>();
         private DateTime NextUsersInactivityCheck = DateTime.MinValue;
         private bool LogDispatchEventError = true;
+        private System.Threading.Tasks.Task DispatchQueue = System.Threading.Tasks.Task.FromResult(0); // events reach the users in the order they were raised
 
         protected SubService[] SubServices = new SubService[] { };
 
@@ -255,7 +256,7 @@ namespace SyreRia.Service.Common
 
             foreach (var user in users)
             {
-                ThreadPool.QueueUserWorkItem(delegate (object o)
+                lock (Users) DispatchQueue = DispatchQueue.ContinueWith(delegate (System.Threading.Tasks.Task o)
                 {
                     try
                     {
