@@ -20,7 +20,7 @@ esac
 version=$(sed -n 's|.*<FileVersion>\(.*\)</FileVersion>.*|\1|p' "$top/Directory.Build.props")
 install="$dir/Torritec/SyreRia"
 mkdir -p "$install/Service" "$install/$version/Service/Keys"
-cp -r "$top/012_SyreRiaService/bin/Debug/." "$install/Service/"
+cp -r "$top/SyreRia.Service/bin/Debug/." "$install/Service/"
 cp -r "$top/014_SyreRiaServiceWindows/bin/Debug/." "$install/$version/Service/"
 cp "$top/stubs/VPNServer/ca.crt" "$install/$version/Service/Keys/ca.crt"
 cp "$top/stubs/tapinstall/bin/Debug/tapinstall.exe" "$install/tapinstall.exe"
