@@ -16,12 +16,12 @@ case "$1" in
 	--layout-only) dir="$2"; mode=layout; shift 2 ;;
 	--service) mode=service; shift ;;
 esac
-[ -f "$top/014_SyreRiaServiceWindows/bin/Debug/SyreRia.Service.Windows.dll" ] || dotnet build "$top/SyreRia.slnx"
+[ -f "$top/SyreRia.Service.Windows/bin/Debug/SyreRia.Service.Windows.dll" ] || dotnet build "$top/SyreRia.slnx"
 version=$(sed -n 's|.*<FileVersion>\(.*\)</FileVersion>.*|\1|p' "$top/Directory.Build.props")
 install="$dir/Torritec/SyreRia"
 mkdir -p "$install/Service" "$install/$version/Service/Keys"
 cp -r "$top/SyreRia.Service/bin/Debug/." "$install/Service/"
-cp -r "$top/014_SyreRiaServiceWindows/bin/Debug/." "$install/$version/Service/"
+cp -r "$top/SyreRia.Service.Windows/bin/Debug/." "$install/$version/Service/"
 cp "$top/stubs/VPNServer/ca.crt" "$install/$version/Service/Keys/ca.crt"
 cp "$top/stubs/tapinstall/bin/Debug/tapinstall.exe" "$install/tapinstall.exe"
 chmod +x "$install/tapinstall.exe"
