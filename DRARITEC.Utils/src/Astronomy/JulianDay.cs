@@ -41,23 +41,23 @@ namespace DRARITEC.Astronomy
 
 		public static DateTime ToDateTime (double jd)
 		{
-			double num = Math.Floor (jd + 0.5);
-			double num1 = (jd + 0.5) - num;
-			double num2 = num;
+			double z = Math.Floor (jd + 0.5);
+			double fraction = (jd + 0.5) - z;
+			double a = z;
 			// 2299161 is the Gregorian switch day; earlier days skip the century correction.
-			if (num2 >= 2299161)
+			if (a >= 2299161)
 			{
-				double num3 = Math.Floor ((double)((num2 - 1867216.25) / 36524.25));
-				num2 += (1 + num3) - Math.Floor ((double)(num3 / 4));
+				double alpha = Math.Floor ((a - 1867216.25) / 36524.25);
+				a += (1 + alpha) - Math.Floor (alpha / 4);
 			}
-			double num4 = num2 + 1524;
-			double num5 = Math.Floor ((double)((num4 - 122.1) / 365.25));
-			double num6 = Math.Floor ((double)(365.25 * num5));
-			double num7 = Math.Floor ((double)((num4 - num6) / 30.6001));
-			double num8 = ((num4 - num6) - Math.Floor ((double)(30.6001 * num7))) + num1;
-			double num9 = (num7 < 14) ? (num7 - 1) : (num7 - 13);
+			double b = a + 1524;
+			double c = Math.Floor ((b - 122.1) / 365.25);
+			double d = Math.Floor (365.25 * c);
+			double e = Math.Floor ((b - d) / 30.6001);
+			double day = ((b - d) - Math.Floor (30.6001 * e)) + fraction;
+			double month = (e < 14) ? (e - 1) : (e - 13);
 			// The day fraction is truncated away by the int cast, so the result is at midnight.
-			return new DateTime ((int)((num9 > 2) ? (num5 - 4716) : (num5 - 4715)), (int)num9, (int)num8);
+			return new DateTime ((int)((month > 2) ? (c - 4716) : (c - 4715)), (int)month, (int)day);
 		}
 	}
 }
