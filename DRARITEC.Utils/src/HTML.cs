@@ -11,8 +11,8 @@ namespace DRARITEC
     {           
       StringBuilder builder = new StringBuilder(html_text.Length);
 
-      bool write_property = false;
-      string write_property_prefix = string.Empty;
+      bool in_tag = false;
+      string tag_replacement = string.Empty;
 
       for (int i = 0; i < html_text.Length; i++)
       {
@@ -20,51 +20,51 @@ namespace DRARITEC
         bool inline = false;
         if (c == '<') 
         {
-          string str = html_text.Substring(i + 1).Trim();
-          string str1 = str.Substring(0, Math.Min(2, str.Length)).Trim();
-          string str2 = str.Substring(0, Math.Min(3, str.Length)).Trim();
+          string rest = html_text.Substring(i + 1).Trim();
+          string first_two = rest.Substring(0, Math.Min(2, rest.Length)).Trim();
+          string first_three = rest.Substring(0, Math.Min(3, rest.Length)).Trim();
 
-          if (str.Length > 0 && str[0] == 'p')
-            write_property_prefix = string.Empty;
+          if (rest.Length > 0 && rest[0] == 'p')
+            tag_replacement = string.Empty;
 
-          if (str1.EndsWith(">"))
-            str1 = str1.Substring(0, str1.Length - 1);
+          if (first_two.EndsWith(">"))
+            first_two = first_two.Substring(0, first_two.Length - 1);
 
-          if (str2.EndsWith(">"))
-            str2 = str2.Substring(0, str2.Length - 1);
+          if (first_three.EndsWith(">"))
+            first_three = first_three.Substring(0, first_three.Length - 1);
 
-          if (String.Compare(str1, "p", true) == 0)
+          if (String.Compare(first_two, "p", true) == 0)
           {
-            write_property_prefix = "<p>";
+            tag_replacement = "<p>";
             inline = true;
           }
           else
-            if (String.Compare(str2, "/p", true) == 0)
+            if (String.Compare(first_three, "/p", true) == 0)
             {
-              write_property_prefix = "</p>";
+              tag_replacement = "</p>";
               inline = true;
             }
             else
-              if ((String.Compare(str2, "br", true) == 0))
+              if ((String.Compare(first_three, "br", true) == 0))
               {
-                write_property_prefix = "\n";
+                tag_replacement = "\n";
                 inline = true;
               }
 
-          write_property = true;
+          in_tag = true;
         }
         else
           if (c == '>')
           {
-            write_property = false;
+            in_tag = false;
             continue;
           }
 
-        if (!write_property)
+        if (!in_tag)
           builder.Append(c);
         else
           if (inline)
-              builder.Append(write_property_prefix);
+              builder.Append(tag_replacement);
       }
 
       return builder.ToString();
@@ -82,9 +82,8 @@ namespace DRARITEC
       text = text.Replace("\r\n", "\n");
       var lines = Regex.Split(text, "\n");
       text = "";
-      foreach (var _line in lines)
+      foreach (var line in lines)
       {
-        var line = _line;
         if (line.Trim().Length == 0)
         {
           text += "\n";
