@@ -174,9 +174,9 @@ namespace DRARITEC
             {
                 mem_stream.Write(crypted_bytes, 0, crypted_bytes.Length);
 
-                MemoryStream encrypted_stream = SymetricDecryption(mem_stream, master_key);
-                decrypted = encrypted_stream.ToArray();
-                encrypted_stream.Dispose();
+                MemoryStream decrypted_stream = SymetricDecryption(mem_stream, master_key);
+                decrypted = decrypted_stream.ToArray();
+                decrypted_stream.Dispose();
             }
 
             return (Encoding.Unicode.GetString(decrypted));

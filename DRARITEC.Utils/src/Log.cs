@@ -394,10 +394,10 @@ namespace DRARITEC
       public static void PopPrefix()
       {
          if (log_prefix == "") return;
-         int dot_index = log_prefix.LastIndexOf(":");
+         int colon_index = log_prefix.LastIndexOf(":");
          // Removes the last segment. With no ':' left, the whole prefix is cleared. A prefix that
          // itself contains ':' pops only partly.
-         log_prefix = log_prefix.Remove(dot_index >= 0 ? dot_index : 0);
+         log_prefix = log_prefix.Remove(colon_index >= 0 ? colon_index : 0);
       }
 
       /// <summary>
