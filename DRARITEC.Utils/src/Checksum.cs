@@ -9,7 +9,7 @@ namespace DRARITEC
         // Return CRC, do not modify data (it should work on all platform)
         public static ushort Crc16_CCITT(byte[] data, int start_index, int length)
         {
-            int i, k;
+            int i;
             /* Because we are generating a 16 bit CRC, we use a
             * 16bit polynomial, referred to as GEN16. */
             ushort GEN16 = 0x1021;
