@@ -21,12 +21,12 @@ namespace DRARITEC.Astronomy
 		/// Wraps a value into [lower, upper] by whole steps; an exact upper bound is kept
 		/// unchanged.
 		/// </summary>
-		static double Adjust (double value, double lower, double upper, double crement)
+		static double Adjust (double value, double lower, double upper, double step)
 		{
 			while (value < lower)
-				value += crement;
+				value += step;
 			while (value > upper)
-				value -= crement;
+				value -= step;
 			return value;
 		}
 
