@@ -34,7 +34,7 @@ namespace SyreRia.Common
             {
                 using(AdvancedWebClient client = new AdvancedWebClient())
                 {
-                    client.TimeOut = 20000; // ms
+                    client.TimeOut = Constants.WebClientTimeOut;
                     string version_url = NetworkUtils.GetWebServerUrl(string.Format("http://{0}/SyreRia/{1}{2}SyreRia_Setup.version", remote_server, remote_path, string.IsNullOrEmpty(remote_path) ? string.Empty : "/"));
                     Log.Debug("Downloading version info from '{0}'", version_url);
                     string remote_version = client.DownloadString(version_url).Trim(' ', '\r', '\n');
@@ -97,7 +97,7 @@ namespace SyreRia.Common
             {
                 using(AdvancedWebClient client = new AdvancedWebClient())
                 {
-                    client.TimeOut = 15 * 60 * 1000; // ms
+                    client.TimeOut = Constants.DownloadTimeOut;
                     client.DownloadFile(remote_installer_path, local_installer_path);
                 }
             }
