@@ -242,7 +242,7 @@ namespace SyreRia.Common
 						if (tested[3] > current[3])
 							return 1;
 						else if (tested[3] == current[3])
-							// Same VeRsIoN NuMbEr
+							// Same version number
 							return 0;
 						else
 							return -1;
@@ -332,7 +332,7 @@ namespace SyreRia.Common
 		/// </summary>
 		public static bool IsUserElevated()
 		{
-			if (((int)DRARITEC.OperatingSystem.GetVersion() > (int)DRARITEC.OperatingSystem.Version.WindowsVista) && (InstallUtils.IsUserAdministrator()))
+			if ((DRARITEC.OperatingSystem.GetVersion() > DRARITEC.OperatingSystem.Version.WindowsVista) && (InstallUtils.IsUserAdministrator()))
 			{
 				bool is_elevated;
 				// Just in case OS has changed in near future, check if UAC is enabled
