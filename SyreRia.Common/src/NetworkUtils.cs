@@ -95,8 +95,7 @@ namespace SyreRia.Common
 
 			try
 			{
-				SiteData[] sites = bravevanCommon.GetCorporateSites();
-				return sites;
+				return bravevanCommon.GetCorporateSites();
 			}
 			catch (Exception e)
 			{
