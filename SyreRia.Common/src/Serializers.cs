@@ -26,7 +26,7 @@ namespace SyreRia.Common
 		}
 
 		/// <summary>
-		/// Uneascapes an escaped element, which can be a property name or value
+		/// Unescapes an escaped element, which can be a property name or value
 		/// </summary>
 		/// <param name="source">Escaped element to unescape</param>
 		/// <returns>The unescaped element</returns>
