@@ -46,7 +46,7 @@ namespace SyreRia.Service.Common
 
         private void InitializeWebService()
         {
-            this.WebService = new WebService(10020);
+            this.WebService = new WebService(Constants.WebServicePortMin);
             this.WebService.OnError += new WebService.ErrorHandlerDelegate(this.WebService_OnError);
             this.WebService.RegisterService("/UserStatus", new WebHttpGet(this).WebHttpGetHandler);
         }
@@ -284,7 +284,7 @@ namespace SyreRia.Service.Common
 
                 while (true)
                 {
-                    using (NamedPipeServerStream pipe = new NamedPipeServerStream("SyreRia.Service.DispatchWebservicePort", PipeDirection.Out, 4, PipeTransmissionMode.Byte, PipeOptions.None))
+                    using (NamedPipeServerStream pipe = new NamedPipeServerStream(Constants.DispatchWebservicePortPipeName, PipeDirection.Out, 4, PipeTransmissionMode.Byte, PipeOptions.None))
                     {
                         using (StreamWriter writer = new StreamWriter(pipe))
                         {
@@ -354,8 +354,8 @@ namespace SyreRia.Service.Common
 
             try
             {
-                // Start command portj
-                this.WebservicePort = 10020;
+                // Start command port
+                this.WebservicePort = Constants.WebServicePortMin;
                 while (true)
                 {
                     this.WebService.Port = this.WebservicePort;
@@ -368,7 +368,7 @@ namespace SyreRia.Service.Common
                     {
                         Log.Error("Failed to start webservice on port {0}: {1}", this.WebservicePort, ex);
 
-                        if (this.WebservicePort == 10000 + 49)
+                        if (this.WebservicePort == Constants.WebServicePortMax)
                         {
                             Log.Error("Fatal error starting webservice: no available ports found");
                             throw new Exception("Fatal error starting webservice: no available ports found");
