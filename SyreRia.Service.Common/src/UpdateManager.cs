@@ -185,11 +185,10 @@ namespace SyreRia.Service.Common
 
                     if (ParentService.UserCount > 1)
                     {
-                        int wait_time = 30;
-                        Log.Info("More than one user connected, dispatching the UpdatePending event waiting {0}s", wait_time);
+                        Log.Info("More than one user connected, dispatching the UpdatePending event waiting {0}s", Constants.UpdatePendingDelay);
                         ParentService.DispatchEvent(SyreRia.Common.NotifyEvent.UpdatePending, string.Empty);
                         Log.Info("Installing update...");
-                        Thread.Sleep(wait_time * 1000 + 2000);
+                        Thread.Sleep(Constants.UpdatePendingDelay * 1000 + 2000);
                         InstallUpdate();
                     }
                 }
