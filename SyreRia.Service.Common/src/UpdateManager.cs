@@ -86,7 +86,7 @@ namespace SyreRia.Service.Common
                     {
                         List<string> update_hosts = new List<string>(3);
                         List<string> update_paths = new List<string>(3);
-                        List<bool> update_secures = new List<bool>(3);
+                        List<bool> update_log_errors = new List<bool>(3);
 
                         // Get current installed version string
                         string service_host_name = string.Format("{0}.mybox.example", box_dns);
@@ -112,13 +112,13 @@ namespace SyreRia.Service.Common
                             Log.Warning("Additional update servers have been specified");
                             update_hosts.Add(ServiceConfig.AdditionalUpdateServer);
                             update_paths.Add(ServiceConfig.AdditionalUpdatePath);
-                            update_secures.Add(true);
+                            update_log_errors.Add(true);
                         }
 
                         // Then, add official KiBox update server
                         update_hosts.Add(service_host_name);
                         update_paths.Add(os);
-                        update_secures.Add(true);
+                        update_log_errors.Add(true);
 
                         string release_target = string.Empty;
                         try
@@ -140,13 +140,13 @@ namespace SyreRia.Service.Common
                         {
                             update_hosts.Add("downloads.vendor.example");
                             update_paths.Add(String.Format("{0}/{1}", os, release_target.ToLowerInvariant()));
-                            update_secures.Add(true);
+                            update_log_errors.Add(true);
                         }
 
                         for (int i=0; i<update_hosts.Count; i++)
                         {
                             // Check if an update is available
-                            bool? result = SyreRia.Common.Update.CheckForUpdate(update_hosts[i], update_paths[i], update_secures[i], assembly_path, local_version_string);
+                            bool? result = SyreRia.Common.Update.CheckForUpdate(update_hosts[i], update_paths[i], update_log_errors[i], assembly_path, local_version_string);
                             if (result == null)
                             {
                                 continue;
