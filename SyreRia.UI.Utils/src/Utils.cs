@@ -133,9 +133,7 @@ namespace SyreRia.UI.Utils
                     {
                         // Each remaining process gets up to 30 seconds, one after another, so N
                         // processes can take up to N times 30 seconds.
-                        var is_exited = process.WaitForExit(30 * 1000);
-
-                        if (is_exited == false)
+                        if (process.WaitForExit(30 * 1000) == false)
                         {
                             AddToLog("Failed to close UI application properly, killing it");
                             process.Kill();
