@@ -12,12 +12,12 @@ namespace SyreRia.UI.Windows.PluginContainer
                 return;
             }
 
-            var c = 0;
-            // Arguments pass through unchanged; the engine writes its exit code into c by
+            var exit_code = 0;
+            // Arguments pass through unchanged; the engine writes its exit code into exit_code by
             // reference.
-            Cef.Initialize((IBrowserHandler)null, null, args, ref c);
+            Cef.Initialize(null, null, args, ref exit_code);
 
-            System.Environment.Exit(c);
+            System.Environment.Exit(exit_code);
         }
     }
 
