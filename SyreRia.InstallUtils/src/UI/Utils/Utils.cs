@@ -65,7 +65,7 @@ namespace SyreRia.UI.Utils
         [DllImport("user32.dll")]
         static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, int wParam, int lParam);
 
-        const uint WM_CLOSE = (uint)0x0010;
+        const uint WM_CLOSE = 0x0010;
 
         public static void StopUI(bool stop_loader)
         {
