@@ -302,9 +302,9 @@ namespace SyreRia.Common
 
         public static bool IsUserElevated()
         {
-            // UAC is only consulted when the DRARITEC.OperatingSystem version value is above 8 and the
-            // user is in the Administrators role. Otherwise the user is never treated as elevated.
-            if ((int)DRARITEC.OperatingSystem.GetVersion() > 8 && IsUserAdministrator())
+            // UAC is only consulted when the system is newer than Windows XP and the user is in
+            // the Administrators role. Otherwise the user is never treated as elevated.
+            if (DRARITEC.OperatingSystem.GetVersion() > DRARITEC.OperatingSystem.Version.WindowsXP && IsUserAdministrator())
             {
                 bool UACEnabled = false;
                 try
