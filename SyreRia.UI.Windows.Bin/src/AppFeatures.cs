@@ -333,7 +333,7 @@ namespace SyreRia.UI.Windows
                 {
                     // Only this error code gets a resolution link. Every other failure gets the
                     // same message with an empty link.
-                    if (NetworkShare.LastErrorCode == 0x4c3)
+                    if (NetworkShare.LastErrorCode == NetworkShare.ErrorSessionCredentialConflict)
                     {
                         network_share.ShareError = string.Format(ApplicationStrings.MsgNFSErrorConnectingNetworkDrive, network_share.Dns);
                         network_share.ShareResolutionUrl = "syreria://failed_to_connected_to_network_drive_due_to_credentials_conflict";
