@@ -151,13 +151,13 @@ namespace SyreRia.UI.Windows
 
                 // The size is passed by reference and may be rewritten by the call, so it is reset
                 // to 16K before each call.
-                int BUFFER_SIZE = 0x4000; // 16K buffer size
+                int buffer_size = 0x4000; // 16K buffer size
                 // A count of -1 asks for as many entries as fit in the buffer. On return it holds
                 // how many were written.
                 int count = -1; // enum all possible entries
-                IntPtr buffer = Marshal.AllocHGlobal(BUFFER_SIZE);
+                IntPtr buffer = Marshal.AllocHGlobal(buffer_size);
 
-                result = WNetEnumResource(enum_handle, ref count, buffer, ref BUFFER_SIZE);
+                result = WNetEnumResource(enum_handle, ref count, buffer, ref buffer_size);
 
                 // Repeats until a call returns an error code and yields no entries. Reaching the
                 // end of the enumeration is reported as a non-zero code.
@@ -172,7 +172,7 @@ namespace SyreRia.UI.Windows
                     {
                         var net_resource = (NetResource)Marshal.PtrToStructure(new IntPtr(item), typeof(NetResource));
 
-                        bool is_container = ((uint)net_resource.dwUsage & (uint)RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER) == (uint)RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER;
+                        bool is_container = (net_resource.dwUsage & RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER) == RESOURCE_USAGE.RESOURCEUSAGE_CONTAINER;
                         if (is_container) WNetResources(net_resource); // recursively call method
 
                         // Moves to the next entry by the marshalled size of the struct.
@@ -181,8 +181,8 @@ namespace SyreRia.UI.Windows
                     }
 
                     count = -1;
-                    BUFFER_SIZE = 0x4000; // 16K buffer size
-                    result = WNetEnumResource(enum_handle, ref count, buffer, ref BUFFER_SIZE);
+                    buffer_size = 0x4000; // 16K buffer size
+                    result = WNetEnumResource(enum_handle, ref count, buffer, ref buffer_size);
                 }
 
                 Marshal.FreeHGlobal(buffer);
