@@ -39,7 +39,7 @@ namespace SyreRia.UI.Windows
     /// </summary>
     public static Window ShowWindow()
     {
-      WebWaitWindow windows = null;
+      WebWaitWindow window = null;
       var features = AppInstance.Features;
 
       // if CEF is not initialized yet, we need to intialize CEF manually with values from settings
@@ -64,13 +64,13 @@ namespace SyreRia.UI.Windows
         {
           try
           {
-            windows = new WebWaitWindow();
+            window = new WebWaitWindow();
 
             // Without a request URL, the window shows an empty host and no hand-off is started
             // from here.
             if (!string.IsNullOrEmpty(ViewModelLocator.WaitStatic.RequestUrl))
             {
-              var wfh = windows.WebBrowserHost;
+              var wfh = window.WebBrowserHost;
               var browser = new SyreRiaCefWebBrowser(Common.Cef.CreateCefClient)
               {
                 StartUrl = "about:blank", // will be loaded later, when 'LoadEnd' is called
@@ -82,13 +82,13 @@ namespace SyreRia.UI.Windows
               browser.LoadEnd += browser_LoadEnd;
               browser.LoadError += browser_LoadError;
               // The handlers are static, so Tag is how they find this window.
-              browser.Tag = windows;
+              browser.Tag = window;
 
               wfh.Child = browser;
             }
 
-            windows.Show();
-            windows.Activate();
+            window.Show();
+            window.Activate();
 
           }
           catch (Exception e)
@@ -104,7 +104,7 @@ namespace SyreRia.UI.Windows
         Log.Error("Cannot display web page as CEF is not initialized");
       }
 
-      return windows;
+      return window;
     }
 
     private static void browser_LoadError(object sender, LoadErrorEventArgs e)
@@ -131,7 +131,7 @@ namespace SyreRia.UI.Windows
             ViewModelLocator.WaitStatic.RequestUrl != "about:blank")
         {
           //load actual content
-          var frame = Xilium.CefGlue.CefRequest.Create();
+          var request = Xilium.CefGlue.CefRequest.Create();
           Xilium.CefGlue.CefPostData postData = null;
           if (ViewModelLocator.WaitStatic.RequestMethod == "POST")
           {
@@ -148,8 +148,8 @@ namespace SyreRia.UI.Windows
             }
           }
 
-          frame.Set(ViewModelLocator.WaitStatic.RequestUrl, ViewModelLocator.WaitStatic.RequestMethod, postData, ViewModelLocator.WaitStatic.RequestHeaders);
-          browser.Browser.GetMainFrame().LoadRequest(frame);
+          request.Set(ViewModelLocator.WaitStatic.RequestUrl, ViewModelLocator.WaitStatic.RequestMethod, postData, ViewModelLocator.WaitStatic.RequestHeaders);
+          browser.Browser.GetMainFrame().LoadRequest(request);
 
         }
         else
