@@ -8,14 +8,14 @@ namespace Shell32
 	/// These are dual COM interfaces, so the CLR calls through vtable slots in declaration order;
 	/// keep members in this order with their DispIds as declared.
 	/// </summary>
-	[TypeLibType(((short)4160)), ComImport, Guid("FAC32C80-CBE4-11CE-8350-444553540000"), DefaultMember("Name")]
+	[TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable), ComImport, Guid("FAC32C80-CBE4-11CE-8350-444553540000"), DefaultMember("Name")]
 	public interface FolderItem
 	{
 		[DispId(0)]
 		string Name { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [param: In][param: MarshalAs(UnmanagedType.BStr)] set; }
 	}
 
-	[TypeLibType(((short)4176)), ComImport, DefaultMember("Title"), Guid("BBCBDE60-C3FF-11CE-8350-444553540000")]
+	[TypeLibType(TypeLibTypeFlags.FHidden | TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable), ComImport, DefaultMember("Title"), Guid("BBCBDE60-C3FF-11CE-8350-444553540000")]
 	public interface Folder
 	{
 		[DispId(0)]
