@@ -67,20 +67,20 @@ namespace DRARITEC
             {
                 // 62 = 10 digits + 26 uppercase + 26 lowercase: 0-9 map to '0'-'9', 10-35 to
                 // 'A'-'Z', and 36-61 to 'a'-'z'.
-                int char_scat = NextRandom(62);
+                int char_index = NextRandom(62);
                 char c;
 
-                if (char_scat < 10)
+                if (char_index < 10)
                 {
-                    c = (char)(48 + char_scat);
+                    c = (char)(48 + char_index);
                 }
-                else if (char_scat < 36)
+                else if (char_index < 36)
                 {
-                    c = (char)(65 + char_scat - 10);
+                    c = (char)(65 + char_index - 10);
                 }
                 else
                 {
-                    c = (char)(97 + char_scat - 10 - 26);
+                    c = (char)(97 + char_index - 10 - 26);
                 }
 
                 password += c.ToString();
