@@ -567,12 +567,12 @@ namespace DRARITEC
         /// </summary>
         static Array ConvertArray(byte[] raw, int raw_pos, int size, Type target_element_type)
         {
-            Array sbyte_array = Array.CreateInstance(target_element_type, size);
+            Array converted_array = Array.CreateInstance(target_element_type, size);
             for (int i = 0; i < size; i++)
             {
-                sbyte_array.SetValue(Convert.ChangeType(raw[raw_pos++], target_element_type), i);
+                converted_array.SetValue(Convert.ChangeType(raw[raw_pos++], target_element_type), i);
             }
-            return sbyte_array;
+            return converted_array;
         }
 
         // Gets an object from raw fields, returns the position pointer after parsing
