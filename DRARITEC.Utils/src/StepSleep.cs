@@ -7,7 +7,7 @@ namespace DRARITEC
     {
         /// <summary>
         /// Deadline of the latest scheduled tick, in ms; Ticks are 100 ns, hence the division by
-        /// 10000.
+        /// TimeSpan.TicksPerMillisecond.
         /// </summary>
         private long last_ticks_ms;
         private int interval_ms;
@@ -34,7 +34,7 @@ namespace DRARITEC
         /// </summary>
         public void Resync()
         {
-            last_ticks_ms = DateTime.Now.Ticks / 10000;
+            last_ticks_ms = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         public int Interval { get { return interval_ms; } set { interval_ms = value; } }
@@ -53,7 +53,7 @@ namespace DRARITEC
             // skipping. With interval 100, a call 5 ms after the previous deadline waits 95 ms.
             if (interval_ms > 0)
             {
-                int delta_ms = (int)(DateTime.Now.Ticks / 10000 - last_ticks_ms);
+                int delta_ms = (int)(DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - last_ticks_ms);
                 if (delta_ms >= 0)
                 {
                     int next_interval = interval_ms;
