@@ -64,12 +64,11 @@ namespace DRARITEC
 
         public override bool TryResolveType(Type type, Type declaredType, DataContractResolver knownTypeResolver, out XmlDictionaryString typeName, out XmlDictionaryString typeNamespace)
         {
-            bool result = true;
             // Writes the bare type name with an empty namespace and never defers to the default
             // resolver.
             typeName = new XmlDictionaryString(XmlDictionary.Empty, type.Name, 0);
             typeNamespace = new XmlDictionaryString(XmlDictionary.Empty, "", 0);
-            return result;
+            return true;
         }
 
         public override Type ResolveName(string typeName, string typeNamespace, Type declaredType, DataContractResolver knownTypeResolver)
