@@ -606,7 +606,7 @@ namespace DRARITEC
                 throw new ExceptionFmt("Enumeration {0} has no valid value for {1}", value.GetType().Name, value);
             }
 
-            return ((object)field.GetCustomAttributes(typeof(T), true)) as T[];
+            return field.GetCustomAttributes(typeof(T), true) as T[];
         }
 
         public static string GetEnumDescription(Enum value)
