@@ -97,7 +97,7 @@ namespace DRARITEC.WebService
             if (files_path != filename &&
                 !filename.StartsWith(base_path, StringComparison.Ordinal))
             {
-                throw new HttpException( 403, "Forbidden. You are not authorized to view this directory" );
+                throw new HttpException( HttpCode.Forbidden, "Forbidden. You are not authorized to view this directory" );
             }
         	
         }
@@ -217,7 +217,7 @@ namespace DRARITEC.WebService
             if (fname != Path.Combine(FilesPath, original_assembly) &&
                 Array.Find(AvailableReferencedAssemblies, ref_asm => Path.Combine(FilesPath, ref_asm) == fname) == null)
             {
-				throw new HttpException(403, "You are not allowed to download {0}", fname );
+				throw new HttpException(HttpCode.Forbidden, "You are not allowed to download {0}", fname );
             }
         }
     }

@@ -320,7 +320,7 @@ namespace DRARITEC.WebService
                             {
                                 if (response_stream.HttpCode == 200)
                                 {
-                                    response_stream.HttpCode = 500;
+                                    response_stream.HttpCode = HttpCode.ServerError;
                                 }
 
                                 Log.Error("Web service error: {0} {1} {2} ({3})",

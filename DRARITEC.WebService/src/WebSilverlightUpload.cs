@@ -29,7 +29,7 @@ namespace DRARITEC.WebService
             var full_path = Path.GetFullPath(Path.Combine(base_path, filename));
             if (!full_path.StartsWith(base_path, StringComparison.OrdinalIgnoreCase))
             {
-                throw new HttpException(403, "Invalid file name {0}", filename);
+                throw new HttpException(HttpCode.Forbidden, "Invalid file name {0}", filename);
             }
 
             return combined;
