@@ -174,9 +174,9 @@ namespace DRARITEC.WebService
 
             List<string> available_references = new List<string>();
             AddReferencedAssemblies(assembly_filepath, available_references);
-            foreach (string fkt_f in Directory.GetFiles(FilesPath, Path.ChangeExtension(original_assembly, ".resources.dll"), SearchOption.AllDirectories))
+            foreach (string resources_file in Directory.GetFiles(FilesPath, Path.ChangeExtension(original_assembly, ".resources.dll"), SearchOption.AllDirectories))
             {
-                string ref_asm = fkt_f.Substring(FilesPath.Length);
+                string ref_asm = resources_file.Substring(FilesPath.Length);
                 Log.Warning("Add localization dll: {0}", ref_asm);
                 available_references.Add(ref_asm);
             }
