@@ -37,11 +37,7 @@ namespace DRARITEC.WebService {
 
         private string ExtractObjectUri(string query)
         {
-            string obj_name;
-
-            obj_name = query.Split('?')[0];
-            return obj_name;
-
+            return query.Split('?')[0];
         }
 
         
@@ -622,8 +618,7 @@ namespace DRARITEC.WebService {
 	                XmlSerializerNamespaces xsn = new XmlSerializerNamespaces();
 	                xsn.Add("", "");
 	                srlz.Serialize( xmlTextWriter, result, xsn );
-	                string response = stringWriter.ToString();
-	                output.WriteRaw(response);
+	                output.WriteRaw(stringWriter.ToString());
 	            }
 
             }
@@ -660,7 +655,7 @@ namespace DRARITEC.WebService {
 					System.Reflection.MethodInfo update_method = typeof(XmlTypeMapping).GetMethod("UpdateRoot", BindingFlags.Instance | BindingFlags.NonPublic);
 					if (update_method != null)
 					{
-						update_method.Invoke(type_mapping, new object[ ] { new XmlQualifiedName(name + "Result") } );
+						update_method.Invoke(type_mapping, new object[ ] { new XmlQualifiedName(result_name) } );
 					}
 					else
 					{
