@@ -777,13 +777,13 @@ namespace DRARITEC.WinService
 				const int ACCESS_TYPE = SERVICE_START | SERVICE_STOP;
 				
                 // The existing entries are kept, and a new allow entry is added for the
-                // Authenticated Users SID, despite the variable name.
+                // Authenticated Users SID.
                 DiscretionaryAcl dacl = new DiscretionaryAcl(false, false, pacl);
-                SecurityIdentifier everyoneSid = new SecurityIdentifier(
+                SecurityIdentifier authenticated_users_sid = new SecurityIdentifier(
                     WellKnownSidType.AuthenticatedUserSid, null);
                 // Grants query config, query status, pause/continue, interrogate, start and stop,
                 // but not change config or delete.
-                dacl.AddAccess(AccessControlType.Allow, everyoneSid, (int)(ServiceAccessType.QueryConfig | 
+                dacl.AddAccess(AccessControlType.Allow, authenticated_users_sid, (int)(ServiceAccessType.QueryConfig | 
                     ServiceAccessType.QueryStatus | ServiceAccessType.PauseContinue | ServiceAccessType.Interrogate) | ACCESS_TYPE, InheritanceFlags.None, PropagationFlags.None);
 
 				byte[] dacl_bytes = new byte[dacl.BinaryLength];
