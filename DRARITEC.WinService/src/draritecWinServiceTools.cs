@@ -706,9 +706,9 @@ namespace DRARITEC.WinService
 				{
 					// DeleteService only marks the service for deletion; it is removed once all
 					// handles to it are closed.
-					int X = DeleteService(hService);
+					int result = DeleteService(hService);
 					CloseServiceHandle(hService);
-					if (X != 0)
+					if (result != 0)
 						return true;
 					else
 						return false;
