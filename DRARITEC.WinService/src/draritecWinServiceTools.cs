@@ -335,8 +335,8 @@ namespace DRARITEC.WinService
 				return null;
 			};
 
-			object am_dummy;
-			SystemUtils.Impersonate(domain, user, password, del, out am_dummy);
+			object result;
+			SystemUtils.Impersonate(domain, user, password, del, out result);
 		}	//StartRemoteService()
 
 		public static void StopRemoteService(string domain, string user, string password, 
@@ -412,15 +412,14 @@ namespace DRARITEC.WinService
 					}
 				}
 			};
-			object am_stop;
-			SystemUtils.Impersonate(domain, user, password, del_stop, out am_stop);
+			object result;
+			SystemUtils.Impersonate(domain, user, password, del_stop, out result);
 		}	//StopRemoteService()
 
 		public static bool IsRemoteServiceExist(string domain, string user, string password, 
 			string service_name)
 		{
-			object am;
-			bool service_exists = false;
+			object result;
 			//service exist?
 			SystemUtils.ImpersonateExecuteDelegate del_exists = delegate()
 			{//Impersonate and run!
@@ -442,11 +441,10 @@ namespace DRARITEC.WinService
 				return true;
 			};
 
-			SystemUtils.Impersonate(domain, user, password, del_exists, out am);
+			SystemUtils.Impersonate(domain, user, password, del_exists, out result);
 			// The delegate always returns a bool, so the cast holds unless Impersonate leaves the
 			// result unset.
-			service_exists = (bool)am;
-			return service_exists;
+			return (bool)result;
 		}	//EOM IsRemoteServiceExist()
 		#endregion
 
