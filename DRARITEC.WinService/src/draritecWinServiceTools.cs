@@ -751,7 +751,7 @@ namespace DRARITEC.WinService
 					if (lastError == 122 || lastError == 0) 
 					{
 						//Resize the buffer to the minimum size required
-                        cur_dacl = new byte[(int) buff_size_needed];
+                        cur_dacl = new byte[buff_size_needed];
                         success = QueryServiceObjectSecurity(
 							sc.ServiceHandle, SecurityInfos.DiscretionaryAcl, cur_dacl, buff_size_needed, out buff_size_needed);
 					}
