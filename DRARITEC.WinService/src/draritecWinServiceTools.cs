@@ -658,14 +658,14 @@ namespace DRARITEC.WinService
 						saActions[1].SCActionType = action;
 						saActions[2].Delay = delay;
 						saActions[2].SCActionType = action;
-						IntPtr ptr = Marshal.AllocHGlobal((Marshal.SizeOf(new SERVICE_ACTION())) * 3);
+						IntPtr ptr = Marshal.AllocHGlobal((Marshal.SizeOf(new SERVICE_ACTION())) * saActions.Length);
 						if (ptr == IntPtr.Zero)
 						{
 							ret = false;
 						}
 						else
 						{
-							CopyMemory(ptr, saActions, (Marshal.SizeOf(new SERVICE_ACTION())) * 3);
+							CopyMemory(ptr, saActions, (Marshal.SizeOf(new SERVICE_ACTION())) * saActions.Length);
 							sfa.lpsaActions = ptr;
 							// Info level 2 is SERVICE_CONFIG_FAILURE_ACTIONS. The buffer is freed
 							// only after the call, because the struct points into it.
