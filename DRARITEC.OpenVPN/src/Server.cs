@@ -135,8 +135,8 @@ namespace DRARITEC.OpenVPN {
 						} else {
 							// Skips "ENV," (4 characters) and splits at the first '='; e.g.
 							// "ENV,a=b=c" gives key a and value b=c.
-							var split2 = args.Substring(4).Split(new char[] { '=' }, 2);
-							this.client_connection.environment[split2[0]] = split2[1];
+							var key_value = args.Substring(4).Split(new char[] { '=' }, 2);
+							this.client_connection.environment[key_value[0]] = key_value[1];
 						}
 					}
 					break;
