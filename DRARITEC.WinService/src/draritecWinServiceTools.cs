@@ -335,8 +335,8 @@ namespace DRARITEC.WinService
 				return null;
 			};
 
-			object am_dummy;
-			SystemUtils.Impersonate(domain, user, password, del, out am_dummy);
+			object result;
+			SystemUtils.Impersonate(domain, user, password, del, out result);
 		}	//StartRemoteService()
 
 		public static void StopRemoteService(string domain, string user, string password, 
@@ -412,15 +412,14 @@ namespace DRARITEC.WinService
 					}
 				}
 			};
-			object am_stop;
-			SystemUtils.Impersonate(domain, user, password, del_stop, out am_stop);
+			object result;
+			SystemUtils.Impersonate(domain, user, password, del_stop, out result);
 		}	//StopRemoteService()
 
 		public static bool IsRemoteServiceExist(string domain, string user, string password, 
 			string service_name)
 		{
-			object am;
-			bool service_exists = false;
+			object result;
 			//service exist?
 			SystemUtils.ImpersonateExecuteDelegate del_exists = delegate()
 			{//Impersonate and run!
@@ -442,11 +441,10 @@ namespace DRARITEC.WinService
 				return true;
 			};
 
-			SystemUtils.Impersonate(domain, user, password, del_exists, out am);
+			SystemUtils.Impersonate(domain, user, password, del_exists, out result);
 			// The delegate always returns a bool, so the cast holds unless Impersonate leaves the
 			// result unset.
-			service_exists = (bool)am;
-			return service_exists;
+			return (bool)result;
 		}	//EOM IsRemoteServiceExist()
 		#endregion
 
@@ -660,14 +658,14 @@ namespace DRARITEC.WinService
 						saActions[1].SCActionType = action;
 						saActions[2].Delay = delay;
 						saActions[2].SCActionType = action;
-						IntPtr ptr = Marshal.AllocHGlobal((Marshal.SizeOf(new SERVICE_ACTION())) * 3);
+						IntPtr ptr = Marshal.AllocHGlobal((Marshal.SizeOf(new SERVICE_ACTION())) * saActions.Length);
 						if (ptr == IntPtr.Zero)
 						{
 							ret = false;
 						}
 						else
 						{
-							CopyMemory(ptr, saActions, (Marshal.SizeOf(new SERVICE_ACTION())) * 3);
+							CopyMemory(ptr, saActions, (Marshal.SizeOf(new SERVICE_ACTION())) * saActions.Length);
 							sfa.lpsaActions = ptr;
 							// Info level 2 is SERVICE_CONFIG_FAILURE_ACTIONS. The buffer is freed
 							// only after the call, because the struct points into it.
@@ -706,9 +704,9 @@ namespace DRARITEC.WinService
 				{
 					// DeleteService only marks the service for deletion; it is removed once all
 					// handles to it are closed.
-					int X = DeleteService(hService);
+					int result = DeleteService(hService);
 					CloseServiceHandle(hService);
-					if (X != 0)
+					if (result != 0)
 						return true;
 					else
 						return false;
@@ -753,7 +751,7 @@ namespace DRARITEC.WinService
 					if (lastError == 122 || lastError == 0) 
 					{
 						//Resize the buffer to the minimum size required
-                        cur_dacl = new byte[(int) buff_size_needed];
+                        cur_dacl = new byte[buff_size_needed];
                         success = QueryServiceObjectSecurity(
 							sc.ServiceHandle, SecurityInfos.DiscretionaryAcl, cur_dacl, buff_size_needed, out buff_size_needed);
 					}
@@ -777,13 +775,13 @@ namespace DRARITEC.WinService
 				const int ACCESS_TYPE = SERVICE_START | SERVICE_STOP;
 				
                 // The existing entries are kept, and a new allow entry is added for the
-                // Authenticated Users SID, despite the variable name.
+                // Authenticated Users SID.
                 DiscretionaryAcl dacl = new DiscretionaryAcl(false, false, pacl);
-                SecurityIdentifier everyoneSid = new SecurityIdentifier(
+                SecurityIdentifier authenticated_users_sid = new SecurityIdentifier(
                     WellKnownSidType.AuthenticatedUserSid, null);
                 // Grants query config, query status, pause/continue, interrogate, start and stop,
                 // but not change config or delete.
-                dacl.AddAccess(AccessControlType.Allow, everyoneSid, (int)(ServiceAccessType.QueryConfig | 
+                dacl.AddAccess(AccessControlType.Allow, authenticated_users_sid, (int)(ServiceAccessType.QueryConfig | 
                     ServiceAccessType.QueryStatus | ServiceAccessType.PauseContinue | ServiceAccessType.Interrogate) | ACCESS_TYPE, InheritanceFlags.None, PropagationFlags.None);
 
 				byte[] dacl_bytes = new byte[dacl.BinaryLength];

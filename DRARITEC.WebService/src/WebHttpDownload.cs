@@ -97,7 +97,7 @@ namespace DRARITEC.WebService
             if (files_path != filename &&
                 !filename.StartsWith(base_path, StringComparison.Ordinal))
             {
-                throw new HttpException( 403, "Forbidden. You are not authorized to view this directory" );
+                throw new HttpException( HttpCode.Forbidden, "Forbidden. You are not authorized to view this directory" );
             }
         	
         }
@@ -174,9 +174,9 @@ namespace DRARITEC.WebService
 
             List<string> available_references = new List<string>();
             AddReferencedAssemblies(assembly_filepath, available_references);
-            foreach (string fkt_f in Directory.GetFiles(FilesPath, Path.ChangeExtension(original_assembly, ".resources.dll"), SearchOption.AllDirectories))
+            foreach (string resources_file in Directory.GetFiles(FilesPath, Path.ChangeExtension(original_assembly, ".resources.dll"), SearchOption.AllDirectories))
             {
-                string ref_asm = fkt_f.Substring(FilesPath.Length);
+                string ref_asm = resources_file.Substring(FilesPath.Length);
                 Log.Warning("Add localization dll: {0}", ref_asm);
                 available_references.Add(ref_asm);
             }
@@ -217,7 +217,7 @@ namespace DRARITEC.WebService
             if (fname != Path.Combine(FilesPath, original_assembly) &&
                 Array.Find(AvailableReferencedAssemblies, ref_asm => Path.Combine(FilesPath, ref_asm) == fname) == null)
             {
-				throw new HttpException(403, "You are not allowed to download {0}", fname );
+				throw new HttpException(HttpCode.Forbidden, "You are not allowed to download {0}", fname );
             }
         }
     }
