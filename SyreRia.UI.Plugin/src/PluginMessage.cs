@@ -117,7 +117,7 @@ namespace SyreRia.UI.Plugin
                     continue;               // In case there is an empty PluginMessage
                 if (data_elements.Count == 1 && string.IsNullOrEmpty(data_elements[0]))
                     continue;               // In case there is an empty PluginMessage (variant 2)
-                string[] additional_element_str = data_elements.ToArray();
+                string[] fields = data_elements.ToArray();
                 try
                 {
                     int width;
@@ -125,7 +125,7 @@ namespace SyreRia.UI.Plugin
                     string icon_url;
                     // Five fields is the short form without size or icon; it gets a 320 by 240
                     // size and no icon.
-                    if (additional_element_str.Length == 5)
+                    if (fields.Length == 5)
                     {
                         width = 320;
                         height = 240;
@@ -135,12 +135,12 @@ namespace SyreRia.UI.Plugin
                     {
                         // Seven fields carry width and height but no icon, so the icon is read
                         // only when an eighth field exists.
-                        width = int.Parse(additional_element_str[5]);
-                        height = int.Parse(additional_element_str[6]);
-                        if (additional_element_str.Length > 7)
+                        width = int.Parse(fields[5]);
+                        height = int.Parse(fields[6]);
+                        if (fields.Length > 7)
                         {
                             // previous code used to miss the icon parameter
-                            icon_url = Serializers.Unescape(additional_element_str[7]);
+                            icon_url = Serializers.Unescape(fields[7]);
                         }
                         else
                         {
@@ -152,11 +152,11 @@ namespace SyreRia.UI.Plugin
                     // empty catch instead of failing the whole stream.
                     pms.Add(new PluginMessage
                     {
-                        PluginName = Serializers.Unescape(additional_element_str[0]),
-                        PluginMessageId = Serializers.Unescape(additional_element_str[1]),
-                        Type = (MessageType)uint.Parse(additional_element_str[2]),
-                        Message = Serializers.Unescape(additional_element_str[3]),
-                        ResolutionUrl = Serializers.Unescape(additional_element_str[4]),
+                        PluginName = Serializers.Unescape(fields[0]),
+                        PluginMessageId = Serializers.Unescape(fields[1]),
+                        Type = (MessageType)uint.Parse(fields[2]),
+                        Message = Serializers.Unescape(fields[3]),
+                        ResolutionUrl = Serializers.Unescape(fields[4]),
                         Width = width,
                         Height = height,
                         IconUrl = icon_url
