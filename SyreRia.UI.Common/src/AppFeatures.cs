@@ -48,7 +48,7 @@ namespace SyreRia.UI.Common
 
 			CommunicationKey = Guid.NewGuid().ToString();
 
-			WebService = new WebService(10050);
+			WebService = new WebService(Constants.AppWebServicePortMin);
 			WebService.OnError += WebService_OnError;
 
 			WebService.RegisterService("/SyreRia.UI/ShowPopup", new WebHttpGet(this).WebHttpGetHandler);
@@ -107,7 +107,7 @@ namespace SyreRia.UI.Common
 			case SyreRia.Common.NotifyEvent.WarningRebootNeeded:
 				ThreadPool.QueueUserWorkItem(delegate(object e) {
 					var dialog = ShowDialogUpdatePending();
-					Thread.Sleep(30 * 1000);
+					Thread.Sleep(Constants.UpdatePendingDelay * 1000);
 					CloseDialogUpdatePending(dialog);
 					StartUpdate(false);
 				});
@@ -326,7 +326,7 @@ namespace SyreRia.UI.Common
 		public void ShowDialogAbout()
 		{
 			var version = InstallUtils.GetVersionInfo();
-			ShowDialog(ApplicationStrings.TitleAbout, String.Format(ApplicationStrings.MsgAbout, version.FileMajorPart, version.FileMinorPart, version.FileBuildPart, version.FilePrivatePart), "syreria://information");
+			ShowDialog(ApplicationStrings.TitleAbout, String.Format(ApplicationStrings.MsgAbout, version.FileMajorPart, version.FileMinorPart, version.FileBuildPart, version.FilePrivatePart), PluginMessage.IconUrlInformation);
 		}
 
 		public void HandleUrl(string resolution_url, int width, int height)
@@ -341,7 +341,7 @@ namespace SyreRia.UI.Common
 					switch (resolution_url.Substring("syreria://".Length))
 					{
 					case "failed_to_connected_to_network_drive_due_to_credentials_conflict":
-						ShowDialog(ApplicationStrings.MsgErrorConnectingToNetworkDrive, ApplicationStrings.MsgErrorConnectingToNetworkDrivePleaseReboot, "syreria://error");
+						ShowDialog(ApplicationStrings.MsgErrorConnectingToNetworkDrive, ApplicationStrings.MsgErrorConnectingToNetworkDrivePleaseReboot, PluginMessage.IconUrlError);
 						break;
 					default:
 						Log.Warning("[HandleUrl] Unsupported SyreRia url '{0}'", resolution_url);
@@ -517,7 +517,7 @@ namespace SyreRia.UI.Common
 
 			NetworkFileSystem = new NetworkFileSystem(this);
 
-			for (int port = 10050; true; ++port)
+			for (int port = Constants.AppWebServicePortMin; true; ++port)
 			{
 				WebService.Port = port;
 				try
@@ -528,7 +528,7 @@ namespace SyreRia.UI.Common
 				{
 					Log.Error("Failed to start webservice on port {0}: {1}", port, exception);
 
-					if (port == 10079)
+					if (port == Constants.AppWebServicePortMax)
 					{
 						Log.Error("Fatal error starting webservice: no available ports found");
 						throw new Exception("Fatal error starting webservice: no available ports found");
@@ -650,7 +650,7 @@ namespace SyreRia.UI.Common
 							if (result_lines.Any(p => p == "Reboot: True"))
 							{
 								Log.Info("Reboot is required");
-								ShowDialog(ApplicationStrings.Warning, ApplicationStrings.MsgComputerRestartNeeded, "syreria://warning");
+								ShowDialog(ApplicationStrings.Warning, ApplicationStrings.MsgComputerRestartNeeded, PluginMessage.IconUrlWarning);
 								SystemUtils.Reboot();
 							}
 
@@ -695,7 +695,7 @@ namespace SyreRia.UI.Common
 								NetworkConnection.CurrentLocation != Location.TalsavikUnknownSite)
 							{
 								var site = Sites.FirstOrDefault(p => p.Dns == Settings.Site.Name);
-								if (site != null && NetworkUtils.CheckWebsiteAvailability("http://" + site.LanIpAddress, 15000))
+								if (site != null && NetworkUtils.CheckWebsiteAvailability("http://" + site.LanIpAddress, Constants.CheckWebsiteAvailabilityTimeOut))
 									url = NetworkUtils.GetWebServerUrl(CommonConfig.WebProtocol + site.LanIpAddress);
 							}
 							if(url == null)

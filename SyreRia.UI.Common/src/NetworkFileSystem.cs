@@ -157,7 +157,7 @@ namespace SyreRia.UI.Common
                     }
 
                     // test if we have internet hence able to reach SERVER or if we have internal network hence able to contact Kibox directly
-                    if (!NetworkUtils.CheckWebsiteAvailability($"http://{network_share.Server}", 15000))
+                    if (!NetworkUtils.CheckWebsiteAvailability($"http://{network_share.Server}", Constants.CheckWebsiteAvailabilityTimeOut))
                     {
                         throw new DRARITEC.ExceptionFmt("Unable to contact server {0} (web request failed)", network_share.Server); // NOTRANSLATE
                     }

@@ -92,7 +92,7 @@ namespace SyreRia.UI.Common
 
 		// local support for communicating with server, keep server dynamic port synchronized
 		private static bool UpdateServicePort = true;
-		private static int ServicePort = 10020;
+		private static int ServicePort = Constants.WebServicePortMin;
 
 		/// <summary>
 		/// The local service port is read from a named pipe only while marked stale, and 10020 is
@@ -105,7 +105,7 @@ namespace SyreRia.UI.Common
 			{
 				try
 				{
-					using (var pipe_client = new NamedPipeClientStream(".", "SyreRia.Service.DispatchWebservicePort", PipeDirection.In, PipeOptions.None))
+					using (var pipe_client = new NamedPipeClientStream(".", Constants.DispatchWebservicePortPipeName, PipeDirection.In, PipeOptions.None))
 					{
 						using (var reader = new StreamReader(pipe_client))
 						{
@@ -138,7 +138,7 @@ namespace SyreRia.UI.Common
 			// Requests to the local service time out after 20 seconds.
 			return new AdvancedWebClient()
 			{
-				TimeOut = 20000
+				TimeOut = Constants.WebClientTimeOut
 			};
 		}
 	}
