@@ -121,11 +121,10 @@ namespace SyreRia.UI.Common
 		{
             try
             {
-                var lc = this.Features.NetworkConnection.CurrentLocation;
-                if ((lc == Location.TalsavikUnknownSite) || (lc == Location.NonTalsavikSite))
+                var location = this.Features.NetworkConnection.CurrentLocation;
+                if ((location == Location.TalsavikUnknownSite) || (location == Location.NonTalsavikSite))
                 {
-                    var vs = this.Features.NetworkConnection.VPNStatus;
-                    if (vs != VPNStatus.InVPN)
+                    if (this.Features.NetworkConnection.VPNStatus != VPNStatus.InVPN)
                     {
                         return;
                     }
@@ -189,8 +188,8 @@ namespace SyreRia.UI.Common
 			{
 				if (System.DateTime.Now > this.NextNetworkDriveUpdate && this.Features.NetworkConnection.CurrentLocation != Location.Unknown)
 				{
-                    var featuresSites = this.Features.Sites;
-					if (featuresSites != null)
+                    var sites = this.Features.Sites;
+					if (sites != null)
 					{
 						try
 						{
@@ -200,7 +199,7 @@ namespace SyreRia.UI.Common
 								// listed. They are removed from the end, and any still mapped are
 								// disconnected. For example, 5 entries and 3 sites remove indexes
 								// 4 and 3.
-								for (int i = this.NetworkShares.Count - 1; i >= featuresSites.Length; i--)
+								for (int i = this.NetworkShares.Count - 1; i >= sites.Length; i--)
 								{
 									NetworkShareDescription network_share = this.NetworkShares[i];
 									this.NetworkShares.RemoveAt(i);
@@ -210,7 +209,7 @@ namespace SyreRia.UI.Common
 									}
 								}
 							}
-							for (int i = 0; i < featuresSites.Length; i++)
+							for (int i = 0; i < sites.Length; i++)
 							{
 								if (Terminate.WaitOne(0))
 								{
@@ -224,7 +223,7 @@ namespace SyreRia.UI.Common
 								{
 									using (var web_client = NetworkUtils.GetWebClient())
 									{
-										string url = NetworkUtils.GetWebServerUrl(CommonConfig.WebProtocol + featuresSites[i].Dns + ".sites.example/KWXNFS/GetUserAccess?user_id=" + this.Features.User.Id);
+										string url = NetworkUtils.GetWebServerUrl(CommonConfig.WebProtocol + sites[i].Dns + ".sites.example/KWXNFS/GetUserAccess?user_id=" + this.Features.User.Id);
 										access = (ServerAccess)int.Parse(web_client.DownloadString(url));
 									}
 								}
@@ -246,28 +245,28 @@ namespace SyreRia.UI.Common
 
 									// Only the site named in the settings also gets the personal
 									// folder share, with path suffix "\Users\<login>".
-									if (featuresSites[i].Dns == this.Features.Settings.Site.Name)
+									if (sites[i].Dns == this.Features.Settings.Site.Name)
 									{
 										if (this.UserNetworkShare == null)
 										{
 											this.UserNetworkShare = new NetworkShareDescription();
 										}
 										this.UserNetworkShare.Access = access;
-										this.UpdateNetworkShareDescription(this.UserNetworkShare, featuresSites[i], this.Features.Settings.User.Login, @"\" + "Users" + @"\" + this.Features.Settings.User.Login);
+										this.UpdateNetworkShareDescription(this.UserNetworkShare, sites[i], this.Features.Settings.User.Login, @"\" + "Users" + @"\" + this.Features.Settings.User.Login);
 									}
 
 									network_share_description = this.NetworkShares[i];
 
 									// The entry at this index described another site, so its
 									// mapping is dropped before the description is overwritten.
-									if ((network_share_description.Dns != featuresSites[i].Dns) &&
+									if ((network_share_description.Dns != sites[i].Dns) &&
 										(network_share_description.Share != null))
 									{
 										this.Features.DisconnectNetworkShare(network_share_description);
 									}
 
 									network_share_description.Access = access;
-									this.UpdateNetworkShareDescription(network_share_description, featuresSites[i], featuresSites[i].Name, string.Empty);
+									this.UpdateNetworkShareDescription(network_share_description, sites[i], sites[i].Name, string.Empty);
 								}
 							}
 
@@ -299,11 +298,11 @@ namespace SyreRia.UI.Common
 			// is by default.
 			if (this.DisconnectNetworkShares)
 			{
-				foreach (NetworkShareDescription ShareInfo in this.NetworkShares)
+				foreach (NetworkShareDescription network_share in this.NetworkShares)
 				{
-					if (ShareInfo.Share != null)
+					if (network_share.Share != null)
 					{
-						this.Features.DisconnectNetworkShare(ShareInfo);
+						this.Features.DisconnectNetworkShare(network_share);
 					}
 				}
 
@@ -351,7 +350,7 @@ namespace SyreRia.UI.Common
 					for (int i = 0; i < this.NetworkShares.Count; i++)
 					{
 						NetworkShareDescription network_share = this.NetworkShares[i];
-						PluginMessage PluginMessage = new PluginMessage
+						PluginMessage plugin_message = new PluginMessage
 						{
 							PluginName = NetworkFileSystem.PluginName,
 							PluginMessageId = (i + 1).ToString(),
@@ -368,29 +367,29 @@ namespace SyreRia.UI.Common
 
 							if (network_share.Access == ServerAccess.NoAccess)
 							{
-								PluginMessage.Message = string.Format(ApplicationStrings.MsgNFSNetworkDriveNotAvailable, network_share.Dns);
-								PluginMessage.Type = MessageType.Information;
+								plugin_message.Message = string.Format(ApplicationStrings.MsgNFSNetworkDriveNotAvailable, network_share.Dns);
+								plugin_message.Type = MessageType.Information;
 							}
 							else if (string.IsNullOrEmpty(network_share.ShareError))    // nothing special to report still we have no association, notify user about this situation
 							{
-								PluginMessage.Message = string.Format(ApplicationStrings.MsgNFSNotConnectedToNetworkDrive, network_share.Dns);
-								PluginMessage.Type = MessageType.Error;
-								PluginMessage.ResolutionUrl = network_share.ShareResolutionUrl;
+								plugin_message.Message = string.Format(ApplicationStrings.MsgNFSNotConnectedToNetworkDrive, network_share.Dns);
+								plugin_message.Type = MessageType.Error;
+								plugin_message.ResolutionUrl = network_share.ShareResolutionUrl;
 							}
 							else
 							{
-								PluginMessage.Message = network_share.ShareError;
-								PluginMessage.Type = MessageType.Warning;   // warning icon for app header
-								PluginMessage.ResolutionUrl = network_share.ShareResolutionUrl;
+								plugin_message.Message = network_share.ShareError;
+								plugin_message.Type = MessageType.Warning;   // warning icon for app header
+								plugin_message.ResolutionUrl = network_share.ShareResolutionUrl;
 							}
 						}
 						else
 						{
-							PluginMessage.Message = string.Format(ApplicationStrings.MsgNFSConnectedToNetworkDrive, network_share.Dns, network_share.LocalPath);
-							PluginMessage.Type = MessageType.Information;
-							PluginMessage.ResolutionUrl = string.Empty;
+							plugin_message.Message = string.Format(ApplicationStrings.MsgNFSConnectedToNetworkDrive, network_share.Dns, network_share.LocalPath);
+							plugin_message.Type = MessageType.Information;
+							plugin_message.ResolutionUrl = string.Empty;
 						}
-						this.Notifications.Add(PluginMessage);
+						this.Notifications.Add(plugin_message);
 					}
 				}
 			}
