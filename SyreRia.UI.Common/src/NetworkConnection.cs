@@ -218,11 +218,11 @@ namespace SyreRia.UI.Common
         {
             try
             {
-                string json = string.Format("{0}&{1}&{2}",
+                string post_data = string.Format("{0}&{1}&{2}",
                 HttpUtility.UrlEncode(this.Features.Settings.Site.Name),
                 HttpUtility.UrlEncode(this.Features.Settings.User.Login),
                 HttpUtility.UrlEncode(this.Features.Settings.User.Password));
-                Utils.ExecuteServiceWebRequest("/StartVPN", json);
+                Utils.ExecuteServiceWebRequest("/StartVPN", post_data);
                 this.VPNInUse = true;
             }
             catch (System.Exception ex)
