@@ -81,8 +81,8 @@ namespace SyreRia.UI.Common
 
 			switch (ne) {
 			case SyreRia.Common.NotifyEvent.VPNStatusChanged:
-				var v = args.Split(';');				
-				NetworkConnection.VPNStateChanged((VPNStatus)int.Parse(v[0]), (VPNError)int.Parse(v[1]));
+				var vpn_state = args.Split(';');				
+				NetworkConnection.VPNStateChanged((VPNStatus)int.Parse(vpn_state[0]), (VPNError)int.Parse(vpn_state[1]));
 				break;
 			case SyreRia.Common.NotifyEvent.ShowPopup:
 				ShowPopup(PluginMessage.Deserialize(args));
@@ -377,9 +377,7 @@ namespace SyreRia.UI.Common
 
 		private void LoginDone(Settings settings, User user)
 		{
-			Guid guid = Guid.NewGuid();
-
-			CommunicationKey = guid.ToString();
+			CommunicationKey = Guid.NewGuid().ToString();
 			Log.Info("Communication key renewed");
 
 			settings.Save();
@@ -618,15 +616,15 @@ namespace SyreRia.UI.Common
 					{
 						try
 						{
-							string p4d = String.Empty;
-							p4d += "computer_account: " + Environment.UserName + "\n";
-							p4d += "computer_culture: " + LocalizedStrings.Culture.Name + "\n";
-							p4d += "webservice_port: " + WebService.Port.ToString() + "\n";
-							p4d += "server_dns: " + Settings.Site.Name + "\n";
-							p4d += "user_login: " + Settings.User.Login + "\n";
-							p4d += "key: " + CommunicationKey + "\n";
+							string post_data = String.Empty;
+							post_data += "computer_account: " + Environment.UserName + "\n";
+							post_data += "computer_culture: " + LocalizedStrings.Culture.Name + "\n";
+							post_data += "webservice_port: " + WebService.Port.ToString() + "\n";
+							post_data += "server_dns: " + Settings.Site.Name + "\n";
+							post_data += "user_login: " + Settings.User.Login + "\n";
+							post_data += "key: " + CommunicationKey + "\n";
 
-							var result_lines = Utils.ExecuteServiceWebRequest("/UserStatus", p4d).Split('\n').Select(p => p.Trim(' ', '\r')).ToArray();
+							var result_lines = Utils.ExecuteServiceWebRequest("/UserStatus", post_data).Split('\n').Select(p => p.Trim(' ', '\r')).ToArray();
 
 							if (result_lines.Any(p => p == "Update: True"))
 							{
