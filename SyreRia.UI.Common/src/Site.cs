@@ -37,15 +37,15 @@ namespace SyreRia.UI.Common
 				if (!int.TryParse(lines[0], out count)) {
 					throw new DRARITEC.ExceptionFmt("Received unexpected data from server (invalid sites count: '{0}')", lines[0]);
 				}
-				int lan_data_index = 8 * count + 1;
-				int expected_lines;
+				int lan_data_line_count = 8 * count + 1;
+				int format_version;
 				// With 3 sites, the response must total 19 or 25 lines, and any other total
 				// throws. A count of 0 matches this first case and returns an empty array.
 				if (lines.Length == 6 * count + 1) {
-					expected_lines = 1;
+					format_version = 1;
 				}
-				else if (lines.Length == lan_data_index) {
-					expected_lines = 2;
+				else if (lines.Length == lan_data_line_count) {
+					format_version = 2;
 				}
 				else {
 					throw new DRARITEC.ExceptionFmt("Received unexpected data from server (received {0} lines of content for {1} sites)", lines.Length, count);
@@ -53,14 +53,14 @@ namespace SyreRia.UI.Common
 				Site[] sites_description = new Site[count];
 				for (int i = 0; i < count; i++)
 				{
-					int index = i * (expected_lines == 1 ? 6 : 8) + 1;
+					int index = i * (format_version == 1 ? 6 : 8) + 1;
 					sites_description[i] = new Site();
 					sites_description[i].Id = System.Guid.Parse(lines[index + 1]);
 					sites_description[i].Number = int.Parse(lines[index + 2]);
 					sites_description[i].MainSite = bool.Parse(lines[index + 3]);
 					sites_description[i].Dns = lines[index + 4];
 					sites_description[i].Name = lines[index + 5];
-					if (lines.Length != lan_data_index) 
+					if (lines.Length != lan_data_line_count) 
 					{
 						// need interpolation of LAN IP when service does not provide updated values (same hardcoded values as server side)
 						sites_description[i].LanIpAddress = string.Format("10.{0}.1.1", sites_description[i].Number);
